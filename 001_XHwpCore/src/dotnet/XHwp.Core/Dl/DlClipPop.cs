@@ -1,0 +1,3 @@
+namespace XHwp.Core;
+
+public sealed record DlClipPop : DlItem;
