@@ -42,6 +42,18 @@ public sealed unsafe partial class CoreAgent
     /// <summary>쓰기 승인. null이면 0을 돌려준다.</summary>
     public Func<JsonObject, int>? Approve { get; set; }
 
+    /// <summary>편집 세션에 루프를 붙인다. 콜백은 이 인스턴스의 핸들을 컨텍스트로 받는다.</summary>
+    internal CoreAgent(CoreEditor ed)
+    {
+        _ed = ed;
+        _self = GCHandle.Alloc(this);
+        var ctx = (void*)GCHandle.ToIntPtr(_self);
+        Xhwp.xhwp_agent_set_model(ed.Ptr, &OnModel, ctx);
+        Xhwp.xhwp_agent_set_event_callback(ed.Ptr, &OnEvent, ctx);
+        Xhwp.xhwp_agent_set_approver(ed.Ptr, &OnApprove, ctx);
+        _cancel = Xhwp.xhwp_agent_cancel_handle(ed.Ptr);
+    }
+
     // === 콜백 배선(정적) ===
 
     private static CoreAgent? From(void* ctx) =>
@@ -165,6 +177,17 @@ public sealed unsafe partial class CoreAgent
         var t = System.Text.RegularExpressions.Regex.Replace(request.Trim(), @"[.!~\s]+$", "");
         if (t.EndsWith('?') || t.EndsWith('？')) return true;
         return System.Text.RegularExpressions.Regex.IsMatch(t, @"(알려|설명해|가르쳐)\s?(줘|주세요|줄래|주실래)?요?$");
+    }
+
+    /// <summary>편집 세션 없이 SDK의 결정기를 부른다. 답이 없으면 null.</summary>
+    public static JsonObject? Director(string op, JsonObject args)
+    {
+        fixed (byte* o = Utf8(op))
+        fixed (byte* a = Utf8(args.ToJsonString()))
+        {
+            var s = Take(Xhwp.xhwp_agent_director(null, (sbyte*)o, (sbyte*)a));
+            return s != null ? JsonNode.Parse(s) as JsonObject : null;
+        }
     }
 
     internal void Detach(XhwpEditor* e)

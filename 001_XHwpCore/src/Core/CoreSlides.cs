@@ -191,6 +191,18 @@ public sealed unsafe partial class CoreSlides : SafeHandle
     public byte[]? CallBytes(JsonObject request, ReadOnlySpan<byte> data, out string? error)
         => CallBytesOn(Ptr, request, data, out error);
 
+    /// <summary>바이트 호출. 답이 없으면 null과 엔진의 오류. s가 null이면 전역 호출이다.</summary>
+    static byte[]? CallBytesOn(XhwpSlides* s, JsonObject request, ReadOnlySpan<byte> data, out string? error)
+    {
+        nuint n;
+        sbyte* err = null;
+        byte* output;
+        fixed (byte* q = CoreConvert.Utf8(request.ToJsonString()), d = data)
+            output = Xhwp.xhwp_slides_call_bytes(s, (sbyte*)q, d, (nuint)data.Length, &n, &err);
+        error = CoreConvert.Take(err);
+        return output is null ? null : CoreView.TakeBytes(output, n);
+    }
+
     public JsonNode? CallWith(JsonObject request, ReadOnlySpan<byte> data, out string? error)
     {
         var output = CallBytes(request, data, out error);

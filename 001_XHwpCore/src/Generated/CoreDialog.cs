@@ -29,4 +29,11 @@ public static unsafe class CoreDialogData
         var json = entries.ToJsonString();
         fixed (byte* p = CoreConvert.Utf8(json)) return (int)Native.Xhwp.xhwp_set_roman_user_json((sbyte*)p);
     }
+
+    /// <summary>편지 병합 원본(kind 형식의 바이트)을 필드와 레코드로 읽는다. 실패는 error 칸.</summary>
+    public static JsonObject MailMergeSource(ReadOnlySpan<byte> bytes, string kind)
+    {
+        fixed (byte* b = bytes, k = CoreConvert.Utf8(kind))
+            return Parse(Native.Xhwp.xhwp_mailmerge_source_json(b, (nuint)bytes.Length, (sbyte*)k)) as JsonObject ?? new JsonObject();
+    }
 }

@@ -149,6 +149,24 @@ public sealed unsafe partial class CoreSheet : SafeHandle
     public static (byte[] Bytes, JsonNode Json, string Svg) GlobalCallBytes(JsonObject request, ReadOnlySpan<byte> data, bool bytesAnswer)
         => CallBytesOn(null, request, data, bytesAnswer);
 
+    /// <summary>
+    /// 바이트 호출. bytesAnswer면 답의 바이트를, 아니면 답을 JSON으로(<c>&lt;svg</c>로 시작하면 SVG 글로) 읽는다.
+    /// 답이 없으면 엔진의 오류를 <c>{ok:false, error}</c>로 돌린다. s가 null이면 전역 호출이다.
+    /// </summary>
+    static (byte[] Bytes, JsonNode Json, string Svg) CallBytesOn(XhwpSheet* s, JsonObject request, ReadOnlySpan<byte> data, bool bytesAnswer)
+    {
+        nuint n;
+        sbyte* err = null;
+        byte[] output;
+        fixed (byte* q = CoreConvert.Utf8(request.ToJsonString()), d = data)
+            output = CoreView.TakeBytes(Xhwp.xhwp_sheet_call_bytes(s, (sbyte*)q, d, (nuint)data.Length, &n, &err), n);
+        var failed = err is null ? null : new JsonObject { ["ok"] = false, ["error"] = CoreView.Error(err) };
+        if (bytesAnswer) return (output, failed, "");
+        var text = Encoding.UTF8.GetString(output);
+        if (text.TrimStart().StartsWith("<svg", StringComparison.Ordinal)) return ([], null, text);
+        return ([], text.Length > 0 ? JsonNode.Parse(text) : failed, "");
+    }
+
 
     static string Str(sbyte* p) => p is null ? "" : Marshal.PtrToStringUTF8((nint)p) ?? "";
 

@@ -219,7 +219,7 @@ public sealed partial class CorePdf : SafeHandle
             new JsonArray([.. pages.Select(i => (JsonNode)i)]).ToJsonString());
         return Use(h =>
         {
-            unsafe { fixed (byte* pb = bytes, pw2 = pw, pj2 = pj) return Obj(Xhwp.xhwp_pdfdoc_insert_file(P(h), (uint)at, pb, (nuint)bytes.Length, pw2, pj2)); }
+            unsafe { fixed (byte* pb = bytes, pw2 = pw, pj2 = pj) return Obj(Xhwp.xhwp_pdfdoc_insert_file(P(h), (uint)at, pb, (nuint)bytes.Length, (sbyte*)pw2, (sbyte*)pj2)); }
         });
     }
 
@@ -267,6 +267,41 @@ public sealed partial class CorePdf : SafeHandle
     /// <summary>HWPX を PDF へ取り込む。</summary>
     public static byte[] ImportHwpx(ReadOnlySpan<byte> bytes, CoreFonts fonts, string? password) =>
         Import(bytes, fonts, password, false);
+
+    /// <summary>PDF を開く。開けなければ <see cref="PdfOpenException"/>（エンジンの理由付き）。</summary>
+    public static unsafe CorePdf Open(ReadOnlySpan<byte> bytes, string? password = null)
+    {
+        sbyte* err = null;
+        XhwpPdfDoc* d;
+        var pw = password is null ? null : CoreConvert.Utf8(password);
+        fixed (byte* pb = bytes, pp = pw) d = Xhwp.xhwp_pdfdoc_open(pb, (nuint)bytes.Length, (sbyte*)pp, &err);
+        if (d is null) throw new PdfOpenException(CoreView.Error(err));
+        return new CorePdf(d);
+    }
+
+    /// <summary>
+    /// エンジンの取り込み器で PDF（<paramref name="image"/> なら画像）を HWPX（形式 1）にする。OCR コールバックは無し。
+    /// 失敗は <see cref="InvalidDataException"/>。
+    /// </summary>
+    public static unsafe byte[] Import(ReadOnlySpan<byte> bytes, CoreFonts fonts, string? password, bool image)
+    {
+        var opts = CoreConvert.Utf8(new JsonObject { ["password"] = password }.ToJsonString());
+        nuint len; sbyte* err = null;
+        byte* b;
+        fixed (byte* pb = bytes, po = opts)
+            b = image
+                ? Xhwp.xhwp_image_import(pb, (nuint)bytes.Length, null, null, (sbyte*)po, 1, &len, &err)
+                : Xhwp.xhwp_pdf_import(pb, (nuint)bytes.Length, fonts.Ptr, null, null, (sbyte*)po, 1, &len, &err);
+        if (b is null) throw new InvalidDataException(CoreView.Error(err));
+        return CoreView.TakeBytes(b, len);
+    }
+
+    /// <summary>総称フェイス <paramref name="group"/> にフォントファイルを割り当てる。</summary>
+    public static unsafe bool SetGenericFont(string group, bool bold, string path)
+    {
+        fixed (byte* g = CoreConvert.Utf8(group), p = CoreConvert.Utf8(path))
+            return Xhwp.xhwp_pdf_set_generic_font((sbyte*)g, (byte)(bold ? 1 : 0), (sbyte*)p) != 0;
+    }
 
     T Use<T>(Func<nint, T> f)
     {

@@ -292,5 +292,5 @@ public sealed class CoreDeckSession : IDisposable
 
     /// <summary>방 상태(JSON — 없으면 "{}").</summary>
     public string StateJson()
-    { return XcNative.TakeString(XcNative.xd_session_state_json(S)) ?? "{}"; }
+    { unsafe { return XcNative.TakeString(XcNative.xd_session_state_json(S)) ?? "{}"; } }
 }

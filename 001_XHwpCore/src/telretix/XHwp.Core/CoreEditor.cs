@@ -217,6 +217,29 @@ public sealed unsafe partial class CoreEditor: SafeHandle
         return Call((c, _) => Take(Xhwp.xhwp_editor_type_delete(Ptr, (sbyte*)c, forward ? (byte)1 : (byte)0, InputClock)), ctx, null);
     }
 
+    unsafe delegate string? InputCall(byte* ctx, byte* text);
+
+    /// <summary>입력 문맥과 글자를 NUL 종료 UTF-8로 고정해 네이티브 입력 호출을 돌리고 그 결과를 읽는다.</summary>
+    InputResult Call(InputCall call, InputCtx ctx, string? text)
+    {
+        var t = text == null ? null : Utf8(text);
+        fixed (byte* c = Utf8(ctx.Json()))
+        fixed (byte* p = t)
+            return InputResult.Parse(call(c, p))!;
+    }
+
+    /// <summary>명령을 실행한다. 결과 JSON이 없으면 실패로 읽는다.</summary>
+    public InputResult Command(string id, InputCtx ctx, string? paramsJson = null)
+    {
+        var x = CmdCtx(ctx);
+        sbyte* result = null;
+        var pj = paramsJson == null ? null : Utf8(paramsJson);
+        fixed (byte* i = Utf8(id))
+        fixed (byte* p = pj)
+            Xhwp.xhwp_cmd_execute_json(Ptr, (sbyte*)i, &x, (sbyte*)p, &result);
+        return InputResult.Parse(Take(result))!;
+    }
+
     InputResult? RecordType(string text)
     {
         if (Recorder != null) Record(new JsonObject { ["t"] = "type", ["text"] = text });
@@ -717,4 +740,23 @@ public sealed unsafe partial class CoreEditor: SafeHandle
         try { return new ReadOnlySpan<byte>(p, checked((int)n)).ToArray(); }
         finally { Xhwp.xhwp_bytes_free(p, n); }
     }
+}
+
+/// <summary>캐럿 이동 단위. 값은 <c>Xhwp.XHWP_MOVE_*</c>와 같다.</summary>
+public enum Move : uint
+{
+    Left = Xhwp.XHWP_MOVE_LEFT,
+    Right = Xhwp.XHWP_MOVE_RIGHT,
+    WordLeft = Xhwp.XHWP_MOVE_WORD_LEFT,
+    WordRight = Xhwp.XHWP_MOVE_WORD_RIGHT,
+    Up = Xhwp.XHWP_MOVE_UP,
+    Down = Xhwp.XHWP_MOVE_DOWN,
+    LineStart = Xhwp.XHWP_MOVE_LINE_START,
+    LineEnd = Xhwp.XHWP_MOVE_LINE_END,
+    ParaStart = Xhwp.XHWP_MOVE_PARA_START,
+    ParaEnd = Xhwp.XHWP_MOVE_PARA_END,
+    PageUp = Xhwp.XHWP_MOVE_PAGE_UP,
+    PageDown = Xhwp.XHWP_MOVE_PAGE_DOWN,
+    DocStart = Xhwp.XHWP_MOVE_DOC_START,
+    DocEnd = Xhwp.XHWP_MOVE_DOC_END,
 }

@@ -141,3 +141,39 @@ public unsafe struct XhwpSigner
     public delegate* unmanaged[Cdecl]<void*, byte*, nuint, byte*, nuint, nuint> sign;
     public void* ctx;
 }
+
+/// <summary>An open editor session (opaque).</summary>
+public struct XhwpEditor { }
+
+/// <summary>A font registry (opaque).</summary>
+public struct XhwpFonts { }
+
+/// <summary>A parsed document (opaque).</summary>
+public struct XhwpDoc { }
+
+/// <summary>A laid-out document (opaque).</summary>
+public struct XhwpLayout { }
+
+/// <summary>An open workbook (opaque).</summary>
+public struct XhwpSheet { }
+
+/// <summary>An open presentation (opaque).</summary>
+public struct XhwpSlides { }
+
+/// <summary>An open PDF document (opaque).</summary>
+public struct XhwpPdfDoc { }
+
+/// <summary>An animated GIF being encoded (opaque).</summary>
+public struct XhwpGif { }
+
+/// <summary>A frozen copy of an editor's document (opaque).</summary>
+public struct XhwpSnapshot { }
+
+/// <summary>A spelling session with its own ignore list (opaque).</summary>
+public struct XhwpSpellSession { }
+
+/// <summary>Where a model pushes its streamed events for one agent step (opaque).</summary>
+public struct XhwpAgentSink { }
+
+/// <summary>A cancel flag for a running agent turn (opaque).</summary>
+public struct XhwpAgentCancel { }
