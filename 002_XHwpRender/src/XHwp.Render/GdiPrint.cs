@@ -134,6 +134,55 @@ public static class GdiPrint
     public static (int W, int H) SheetOf((int W, int H) paper, int perSheet)
         => Grid(perSheet).Land ? (paper.H, paper.W) : paper;
 
+    /// <summary>
+    /// 작업을 인쇄한다. 프린터의 DEVMODE에 첫 쇄의 용지를 적용해 DC를 만들고, 부수마다 쇄마다 한 쪽씩
+    /// 그린다(용지가 바뀌는 쇄는 DC를 먼저 다시 맞춘다). 실패하면 문서를 취소하고 던진다. DC는 늘 지운다.
+    /// </summary>
+    public static unsafe void Print(Job job, DisplayList dl, PageRenderer renderer, Func<int, (int W, int H)> paperHu)
+    {
+        var sheets = Sheets(job);
+        if (sheets.Count == 0) return;
+        byte[] dm = DevMode(job.Printer);
+        var paper = SheetOf(paperHu(sheets[0][0]), job.PerSheet);
+        Apply(dm, paper);
+        nint dc;
+        fixed (byte* p = dm) dc = CreateDCW("WINSPOOL", job.Printer, null, p);
+        if (dc == 0) throw new InvalidOperationException("프린터 DC를 만들 수 없습니다: " + job.Printer);
+        bool started = false;
+        try
+        {
+            fixed (char* title = job.Title)
+            fixed (char* output = job.OutputFile)
+            {
+                var di = new DOCINFOW { cbSize = sizeof(DOCINFOW), lpszDocName = title, lpszOutput = output };
+                if (StartDocW(dc, &di) <= 0) throw new InvalidOperationException("인쇄를 시작할 수 없습니다.");
+            }
+            started = true;
+            for (int copy = 0; copy < Math.Max(1, job.Copies); copy++)
+                foreach (var group in sheets)
+                {
+                    var sheet = SheetOf(paperHu(group[0]), job.PerSheet);
+                    if (sheet != paper)
+                    {
+                        paper = sheet;
+                        Apply(dm, paper);
+                        fixed (byte* p = dm)
+                            if (ResetDCW(dc, p) == 0) throw new InvalidOperationException("용지를 바꿀 수 없습니다.");
+                    }
+                    if (StartPage(dc) <= 0) throw new InvalidOperationException("쪽을 시작할 수 없습니다.");
+                    DrawSheet(dc, dl, renderer, paperHu, group, job);
+                    if (EndPage(dc) <= 0) throw new InvalidOperationException("쪽을 마칠 수 없습니다.");
+                }
+            EndDoc(dc);
+            started = false;
+        }
+        finally
+        {
+            if (started) AbortDoc(dc);
+            DeleteDC(dc);
+        }
+    }
+
     /// <summary>한 쇄 = 용지 한 장에 group의 쪽들을 n-up 모눈으로. 장치 값은 dc에서 읽는다.</summary>
     private static void DrawSheet(nint dc, DisplayList dl, PageRenderer renderer,
                                   Func<int, (int W, int H)> paperHu, int[] group, Job job)
