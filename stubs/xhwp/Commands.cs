@@ -51,7 +51,7 @@ sealed partial class Editor
                 var made = Mutate("gallery", default, () =>
                 {
                     bool fresh = !Doc.Subs.ContainsKey((0, 0, cell));
-                    if (fresh) Doc.Body[0] = "\uFFFC" + Doc.Body[0]; // the header/footer control stands in the first paragraph
+                    if (fresh) Doc.Body[0] = "\u0010" + Doc.Body[0]; // the header/footer control stands in the first paragraph
                     Doc.Subs[(0, 0, cell)] = lines;
                     return fresh;
                 });

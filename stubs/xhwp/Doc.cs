@@ -199,8 +199,9 @@ sealed class DlWriter
     {
         Begin(5);
         _w.Write(0u); _w.Write(size); _w.Write(size); _w.Write(color); _w.Write((byte)0); _w.Write(0);
-        _w.Write((uint)text.Length);
-        for (int i = 0; i < text.Length; i++) { _w.Write((ushort)text[i]); _w.Write(x + i * size); _w.Write(baseline); _w.Write((uint)text[i]); }
+        var shown = Enumerable.Range(0, text.Length).Where(i => text[i] >= ' ' && text[i] != '\uFFFC').ToList(); // controls take their place unseen
+        _w.Write((uint)shown.Count);
+        foreach (var i in shown) { _w.Write((ushort)text[i]); _w.Write(x + i * size); _w.Write(baseline); _w.Write((uint)text[i]); }
         End();
     }
 
