@@ -32,6 +32,26 @@ public static class CoreBilingual
 
     private static readonly HashSet<string> Loaded = new();
 
+    /// <summary>대역 사전 찾기 — 권을 dir 의 파일에서(gzip) 한 번만 불러와 엔진이 낸 JSON 배열을 돌린다.
+    /// 모르는 권이나 파일이 없으면 빈 배열.</summary>
+    public static unsafe JsonArray Lookup(string dir, string id, string word)
+    {
+        var book = System.Array.Find(Books, b => b.Id == id);
+        if (book.Id is null) return [];
+        lock (Loaded)
+            if (!Loaded.Contains(id))
+            {
+                var path = System.IO.Path.Combine(dir, book.File);
+                if (!System.IO.File.Exists(path)) return [];
+                using var gz = new System.IO.Compression.GZipStream(System.IO.File.OpenRead(path), System.IO.Compression.CompressionMode.Decompress);
+                var tsv = new System.IO.StreamReader(gz, System.Text.Encoding.UTF8).ReadToEnd();
+                fixed (byte* i = CoreConvert.Utf8(id), t = CoreConvert.Utf8(tsv)) xhwp_dict_load_bilingual((sbyte*)i, (sbyte*)t);
+                Loaded.Add(id);
+            }
+        fixed (byte* i = CoreConvert.Utf8(id), w = CoreConvert.Utf8(word))
+            return JsonNode.Parse(CoreConvert.Take(xhwp_dict_lookup_json((sbyte*)i, (sbyte*)w)) ?? "[]") as JsonArray ?? [];
+    }
+
     /// <summary>유의어 — 엔진이 낸 JSON 배열(없으면 빈 배열).</summary>
     public static unsafe JsonArray Thesaurus(string word)
     { fixed (byte* w = CoreConvert.Utf8(word)) { var r = CoreConvert.Take(xhwp_thesaurus_json((sbyte*)w)); return JsonNode.Parse(r ?? "[]") as JsonArray ?? []; } }
