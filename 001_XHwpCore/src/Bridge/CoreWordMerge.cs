@@ -21,7 +21,7 @@ public static class CoreWordMerge
     public static JsonObject Recipients(JsonObject data, IReadOnlyList<bool> included, string sort)
     {
         var skipped = new JsonArray();
-        var records = data["records"] as JsonArray ?? new JsonArray();
+        var records = data["Records"] as JsonArray ?? new JsonArray();
         for (var index = 0; index < records.Count; index++)
             if (index >= included.Count || !included[index]) skipped.Add(index);
         var body = new JsonObject { ["Excluded"] = skipped };
