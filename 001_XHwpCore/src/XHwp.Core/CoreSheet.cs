@@ -233,6 +233,24 @@ public sealed unsafe partial class CoreSheet : SafeHandle
         fixed (byte* p = CoreConvert.Utf8(code)) Xhwp.xhwp_sheet_set_ui_lang((sbyte*)p);
     }
 
+    /// <summary>워크북을 연다 — 처음 한 번 VBA 대화 상자 썽크를 엔진에 건다. 열지 못하면 InvalidDataException.</summary>
+    public static CoreSheet Open(ReadOnlySpan<byte> bytes, string name, CoreFonts fonts, string password = null)
+    {
+        if (!_vbaUiSet)
+        {
+            Xhwp.xhwp_sheet_set_vba_ui(&MsgBoxThunk, &InputBoxThunk, null);
+            _vbaUiSet = true;
+        }
+        sbyte* err = null;
+        XhwpSheet* s;
+        fixed (byte* b = bytes, n = CoreConvert.Utf8(name), pw = password is null ? null : CoreConvert.Utf8(password))
+            s = password is null
+                ? Xhwp.xhwp_sheet_open(b, (nuint)bytes.Length, (sbyte*)n, fonts.Ptr, &err)
+                : Xhwp.xhwp_sheet_open_password(b, (nuint)bytes.Length, (sbyte*)n, (sbyte*)pw, fonts.Ptr, &err);
+        if (s is null) throw new InvalidDataException(CoreView.Error(err));
+        return new CoreSheet(s, fonts);
+    }
+
     public static CoreSheet NewBlank(CoreFonts fonts)
     {
         XhwpSheet* s = Xhwp.xhwp_sheet_new_blank(fonts.Ptr);
