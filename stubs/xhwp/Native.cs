@@ -48,8 +48,9 @@ static unsafe class N
 
     public static byte B(bool v) => v ? (byte)1 : (byte)0;
 
-    public static long Num(JsonNode? n) => n is JsonValue v
-        ? v.TryGetValue<long>(out var l) ? l : v.TryGetValue<double>(out var d) ? (long)d : 0 : 0;
+    /// <summary>A number however it was made (parsed, or set from an int, uint, double …); 0 otherwise.</summary>
+    public static long Num(JsonNode? n) => n is JsonValue v && v.GetValueKind() == System.Text.Json.JsonValueKind.Number
+        ? (long)double.Parse(v.ToJsonString(), System.Globalization.CultureInfo.InvariantCulture) : 0;
 
     public static XhwpPos Pos(JsonNode? n)
     {

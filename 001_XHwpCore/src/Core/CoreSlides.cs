@@ -31,6 +31,19 @@ public sealed unsafe partial class CoreSlides : SafeHandle
         return new CoreSlides(p, fonts);
     }
 
+    /// <summary>프레젠테이션을 연다 — 암호가 있으면 그 암호로. 열지 못하면 InvalidDataException.</summary>
+    public static CoreSlides Open(ReadOnlySpan<byte> bytes, string name, CoreFonts fonts, string? password = null)
+    {
+        sbyte* err = null;
+        XhwpSlides* p;
+        fixed (byte* b = bytes, n = CoreConvert.Utf8(name), pw = password is null ? null : CoreConvert.Utf8(password))
+            p = password is null
+                ? Xhwp.xhwp_slides_open(b, (nuint)bytes.Length, (sbyte*)n, fonts.Ptr, &err)
+                : Xhwp.xhwp_slides_open_with_password(b, (nuint)bytes.Length, (sbyte*)n, (sbyte*)pw, fonts.Ptr, &err);
+        if (p == null) throw new InvalidDataException(CoreView.Error(err));
+        return new CoreSlides(p, fonts);
+    }
+
     /// <summary>`#` 제목과 `- ` 본문 글머리표를 슬라이드 개요로 변환한다.</summary>
     public static byte[] OutlinePresentation(string text, CoreFonts fonts)
     {
