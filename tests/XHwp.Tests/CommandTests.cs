@@ -79,7 +79,7 @@ public class CommandTests
         Assert.Contains("<world>", rtf);
         var end = ed.PasteFragment(Pos.Body(1, 4), fragment!)!.Value;
         Assert.Equal(11u, end.off);
-        Assert.Equal(["hello <world>", "tail<world>"], new[] { ed.ParagraphText(Pos.Body(0, 0)), ed.ParagraphText(Pos.Body(1, 0)) });
+        Assert.Equal(["hello <world>", "tail<world>"], new[] { ed.ParagraphText(Pos.Body(0, 0))!, ed.ParagraphText(Pos.Body(1, 0))! });
         Assert.Equal(13u, ed.PasteRtf(Pos.Body(1, 11), @"{\rtf1{\fonttbl{\f0 Arial;}}x\'41}")!.Value.off);
         Assert.Equal("tail<world>xA", ed.ParagraphText(Pos.Body(1, 0)));
     }

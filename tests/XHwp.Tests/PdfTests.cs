@@ -62,7 +62,7 @@ public class PdfTests
     {
         using var fonts = new CoreFonts();
         using var ed = CoreEditor.Open(CorePdf.ImportHwpx(TwoPages(), fonts, null), fonts);
-        Assert.Equal(["Hello World", "Second!"], new[] { ed.ParagraphText(Pos.Body(0, 0)), ed.ParagraphText(Pos.Body(1, 0)) });
+        Assert.Equal(["Hello World", "Second!"], new[] { ed.ParagraphText(Pos.Body(0, 0))!, ed.ParagraphText(Pos.Body(1, 0))! });
         Assert.Throws<InvalidDataException>(() => CorePdf.Import("x"u8, fonts, null, image: true));
     }
 

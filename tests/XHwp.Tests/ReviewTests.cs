@@ -88,7 +88,7 @@ public class ReviewTests
         Assert.Equal(1, a.ApplyCollabOps(fromB));
         Assert.Equal("[]", b.TakeCollabOps());
         foreach (var ed in new[] { a, b })
-            Assert.Equal(["one!", "2:two"], new[] { ed.ParagraphText(Pos.Body(0, 0)), ed.ParagraphText(Pos.Body(1, 0)) });
+            Assert.Equal(["one!", "2:two"], new[] { ed.ParagraphText(Pos.Body(0, 0))!, ed.ParagraphText(Pos.Body(1, 0))! });
         Assert.Equal(0, a.ApplyCollabOps("[]"));
         a.CollabStop();
     }
