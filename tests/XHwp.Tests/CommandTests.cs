@@ -6,14 +6,12 @@ namespace XHwp.Tests;
 /// <summary>Editor commands, header and footer, reports, clipboard and outline, through the engine stand-in.</summary>
 public class CommandTests
 {
-    static InputCtx At(uint para, uint off) => new(Pos.Body(para, off), Pos.Body(para, off));
-
     [Fact]
     public void TypingInTheFooterLeavesTheBody()
     {
         using var fonts = new CoreFonts();
         using var ed = CoreEditor.Open(EngineTests.Text("본문 첫 문단"), fonts);
-        var (result, caret) = CoreWordEditing.HeaderFooter(ed, At(0, 2), footer: true);
+        var (result, caret) = CoreWordEditing.HeaderFooter(ed, EngineTests.At(0, 2), footer: true);
         Assert.True(result.Ok);
         Assert.Equal(2u, caret.off);
         Assert.Equal("footer", ed.ContainerKind(result.Ctx!.Caret));
@@ -28,7 +26,7 @@ public class CommandTests
     {
         using var fonts = new CoreFonts();
         using var ed = CoreEditor.Open(EngineTests.Text("abcdef"), fonts);
-        var (result, caret) = CoreWordEditing.HeaderFooter(ed, At(0, 3), footer: false, """{"Target":"header","Text":"머리"}""");
+        var (result, caret) = CoreWordEditing.HeaderFooter(ed, EngineTests.At(0, 3), footer: false, """{"Target":"header","Text":"머리"}""");
         Assert.True(result.Changed);
         Assert.Equal(4u, caret.off);
         Assert.Equal("머리", ed.ParagraphText(result.Ctx!.Caret));
@@ -39,15 +37,15 @@ public class CommandTests
     {
         using var fonts = new CoreFonts();
         using var ed = CoreEditor.Open(EngineTests.Text("오늘: "), fonts);
-        var insert = ed.Command("WordFieldInsert", At(0, 4), """{"Instruction":"DATE \\@ \"yyyy\"","Result":"old"}""");
+        var insert = ed.Command("WordFieldInsert", EngineTests.At(0, 4), """{"Instruction":"DATE \\@ \"yyyy\"","Result":"old"}""");
         Assert.True(insert.Ok);
         Assert.Equal("오늘: old", ed.ParagraphText(Pos.Body(0, 0)));
 
-        var data = CoreWordReports.Read(ed, At(0, 0), "WordFieldUpdate");
+        var data = CoreWordReports.Read(ed, EngineTests.At(0, 0), "WordFieldUpdate");
         Assert.Equal(1, (int)data["updated"]!);
         Assert.Equal($"오늘: {DateTime.Now.Year}", ed.ParagraphText(Pos.Body(0, 0)));
-        Assert.Equal("필드 1개를 업데이트했습니다.", CoreWordReports.Feedback("WordFieldUpdate", ed.Command("WordFieldUpdate", At(0, 0))));
-        Assert.Throws<InvalidOperationException>(() => CoreWordReports.Read(ed, At(0, 0), "NoSuchAction"));
+        Assert.Equal("필드 1개를 업데이트했습니다.", CoreWordReports.Feedback("WordFieldUpdate", ed.Command("WordFieldUpdate", EngineTests.At(0, 0))));
+        Assert.Throws<InvalidOperationException>(() => CoreWordReports.Read(ed, EngineTests.At(0, 0), "NoSuchAction"));
     }
 
     [Fact]
@@ -112,7 +110,7 @@ public class CommandTests
     {
         using var fonts = new CoreFonts();
         using var ed = CoreEditor.Blank(fonts);
-        var r = ed.Command("NoSuchCommand", At(0, 0));
+        var r = ed.Command("NoSuchCommand", EngineTests.At(0, 0));
         Assert.False(r.Ok);
         Assert.Contains("NoSuchCommand", r.Message);
         Assert.Null(CoreEditor.Schema("NoSuchCommand"));

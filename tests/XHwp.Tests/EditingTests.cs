@@ -6,14 +6,12 @@ namespace XHwp.Tests;
 /// <summary>Typing, undo and redo, saving with a password and snapshots, through the engine stand-in.</summary>
 public class EditingTests
 {
-    static InputCtx At(uint para, uint off) => new(Pos.Body(para, off), Pos.Body(para, off));
-
     [Fact]
     public void TypingThroughAContextEditsTheParagraph()
     {
         using var fonts = new CoreFonts();
         using var ed = CoreEditor.Blank(fonts);
-        var r = ed.Type(At(0, 0), "hello ");
+        var r = ed.Type(EngineTests.At(0, 0), "hello ");
         Assert.True(r.Ok && r.Changed);
         r = ed.Type(r.Ctx!, "world");
         Assert.Equal(11u, r.Ctx!.Caret.off);
@@ -21,7 +19,7 @@ public class EditingTests
         Assert.Equal("hello worl", ed.ParagraphText(Pos.Body(0, 0)));
         Assert.Equal(10u, r.Ctx!.Caret.off);
 
-        var start = ed.TypeDelete(At(0, 0), forward: false);
+        var start = ed.TypeDelete(EngineTests.At(0, 0), forward: false);
         Assert.True(start.Ok);
         Assert.False(start.Changed);
     }
@@ -33,7 +31,7 @@ public class EditingTests
         using var ed = CoreEditor.Open(EngineTests.Text("abc"), fonts);
         Assert.Null(CoreWordHistory.Apply(ed, redo: false));
         var gen = ed.Generation;
-        ed.Type(At(0, 3), "def");
+        ed.Type(EngineTests.At(0, 3), "def");
         Assert.Equal(1, ed.UndoDepth);
         Assert.True(ed.Generation > gen);
 
@@ -68,7 +66,7 @@ public class EditingTests
         using var fonts = new CoreFonts();
         using var ed = CoreEditor.Open(EngineTests.Text("before"), fonts);
         using var snap = CoreSnapshot.Take(ed)!;
-        ed.Type(At(0, 0), "x");
+        ed.Type(EngineTests.At(0, 0), "x");
         Assert.Equal("before\n", System.Text.Encoding.UTF8.GetString(snap.Write()));
         Assert.Equal("xbefore\n", System.Text.Encoding.UTF8.GetString(ed.Save(1)));
     }

@@ -9,6 +9,9 @@ public class EngineTests
 {
     internal static byte[] Text(params string[] paras) => Encoding.UTF8.GetBytes(string.Join("\n", paras) + "\n");
 
+    /// <summary>A caret without a selection at a body position.</summary>
+    internal static InputCtx At(uint para, uint off) => new(Pos.Body(para, off), Pos.Body(para, off));
+
     internal static CoreFonts FontsWithFace()
     {
         var fonts = new CoreFonts();

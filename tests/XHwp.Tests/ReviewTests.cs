@@ -7,15 +7,13 @@ namespace XHwp.Tests;
 /// <summary>Review, live editing ops, pictures and view state, through the engine stand-in.</summary>
 public class ReviewTests
 {
-    static InputCtx At(uint para, uint off) => new(Pos.Body(para, off), Pos.Body(para, off));
-
     [Fact]
     public void MemosAreListedFoundAndDeleted()
     {
         using var fonts = new CoreFonts();
         using var ed = CoreEditor.Open(EngineTests.Text("첫 문단입니다", "둘째"), fonts);
         Assert.True(ed.Command("WordNewComment", new InputCtx(Pos.Body(0, 2), Pos.Body(0, 4)), """{"Text":"확인","Author":"김"}""").Ok);
-        Assert.True(ed.Command("WordNewComment", At(1, 2), """{"Text":"둘째 메모"}""").Ok);
+        Assert.True(ed.Command("WordNewComment", EngineTests.At(1, 2), """{"Text":"둘째 메모"}""").Ok);
 
         var memos = ed.Memos();
         Assert.Equal(2, memos.Count);
@@ -36,13 +34,13 @@ public class ReviewTests
         using var fonts = new CoreFonts();
         using var ed = CoreEditor.Open(EngineTests.Text("abc"), fonts);
         var body = CoreWordParameters.Attach("WordTrackJustMine", new JsonObject { ["Author"] = "이" }, 0, 0, null, DateTime.Now);
-        Assert.True(ed.Command("WordTrackJustMine", At(0, 0), body).Ok);
-        ed.Type(At(0, 3), "de");
+        Assert.True(ed.Command("WordTrackJustMine", EngineTests.At(0, 0), body).Ok);
+        ed.Type(EngineTests.At(0, 3), "de");
         var change = Assert.Single(ed.Changes());
         Assert.Equal(("insert", "이", "de"), ((string)change!["type"]!, (string)change["author"]!, (string)change["text"]!));
         Assert.Equal(1, ed.ChangeCount);
 
-        var items = CoreWordReports.ReviewItems(CoreWordReports.Read(ed, At(0, 0), "WordReviewingPane"));
+        var items = CoreWordReports.ReviewItems(CoreWordReports.Read(ed, EngineTests.At(0, 0), "WordReviewingPane"));
         var item = Assert.Single(items);
         Assert.Equal(("insert", "이", 3u, 5u), (item.Kind, item.Author, item.Range.Anchor.off, item.Range.Caret.off));
         Assert.Equal("삽입", CoreWordReports.ReviewKind(item.Kind));
@@ -63,7 +61,7 @@ public class ReviewTests
         using var ed = CoreEditor.Open(EngineTests.Text("v1"), fonts);
         Assert.True(ed.HistorySetAuto(true));
         ed.Save(1);
-        ed.Type(At(0, 2), "+");
+        ed.Type(EngineTests.At(0, 2), "+");
         ed.Save(1);
         var versions = ed.History()["versions"]!.AsArray();
         Assert.Equal(2, versions.Count);
@@ -81,8 +79,8 @@ public class ReviewTests
         using var a = CoreEditor.Open(EngineTests.Text("one", "two"), fonts);
         using var b = CoreEditor.Open(EngineTests.Text("one", "two"), fonts);
         a.CollabStart(1); b.CollabStart(2);
-        a.Type(At(0, 3), "!");
-        b.Type(At(1, 0), "2:");
+        a.Type(EngineTests.At(0, 3), "!");
+        b.Type(EngineTests.At(1, 0), "2:");
         var (fromA, fromB) = (a.TakeCollabOps(), b.TakeCollabOps());
         Assert.Equal(1, b.ApplyCollabOps(fromA));
         Assert.Equal(1, a.ApplyCollabOps(fromB));
@@ -102,7 +100,7 @@ public class ReviewTests
         File.WriteAllBytes(Path.Combine(dir, "pic.png"), [1, 2, 3]);
         using var fonts = new CoreFonts();
         using var ed = CoreEditor.Open(docPath, fonts);
-        var r = ed.Command("WordInsertPicture", At(0, 0), """{"Path":"pic.png","Link":"rel","Width":1000,"Height":2000}""");
+        var r = ed.Command("WordInsertPicture", EngineTests.At(0, 0), """{"Path":"pic.png","Link":"rel","Width":1000,"Height":2000}""");
         var bin = (ushort)(int)r.Data!["bin"]!;
         Assert.Equal(new byte[] { 1, 2, 3 }, ed.PictureBytes(() => docPath)(bin));
         Assert.Equal(Path.Combine(dir, "pic.png"), ed.LinkPath(bin, docPath));
@@ -110,7 +108,7 @@ public class ReviewTests
         Assert.Equal(("picture", 1000, 2000), (box.Kind, box.W, box.H));
         Assert.Equal(box.Ctrl, ed.ObjectAt(0, box.X + 10, box.Y + 10)!.Value.Ctrl);
 
-        var embedded = (ushort)(int)ed.Command("WordInsertPicture", At(0, 0), """{"Data":"AQID"}""").Data!["bin"]!;
+        var embedded = (ushort)(int)ed.Command("WordInsertPicture", EngineTests.At(0, 0), """{"Data":"AQID"}""").Data!["bin"]!;
         Assert.Null(ed.LinkPath(embedded, docPath));
         Assert.Equal(new byte[] { 1, 2, 3 }, ed.BinData(embedded));
         Assert.Contains(DisplayItems(ed), i => i is DlImage { BinId: var id } && id == embedded);
@@ -129,7 +127,7 @@ public class ReviewTests
         Assert.Contains("final", ed.TrackDisplayJson());
         ed.ReadOnly = true;
         Assert.True(ed.ReadOnly);
-        Assert.False(ed.Type(At(0, 0), "x").Ok);
+        Assert.False(ed.Type(EngineTests.At(0, 0), "x").Ok);
         Assert.Null(ed.Distribution());
         Assert.False(ed.PrivacyHasPassword);
         Assert.Empty(ed.BibSources());
