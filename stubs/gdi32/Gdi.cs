@@ -286,7 +286,6 @@ static unsafe class Gdi
     }
 
     [UnmanagedCallersOnly(EntryPoint = "FillPath")] static int FillPath(nint h) => Draw(h, true, false);
-    [UnmanagedCallersOnly(EntryPoint = "StrokePath")] static int StrokePath(nint h) => Draw(h, false, true);
     [UnmanagedCallersOnly(EntryPoint = "StrokeAndFillPath")] static int StrokeAndFillPath(nint h) => Draw(h, true, true);
 
     // ---- text and images ----

@@ -49,6 +49,24 @@ public class CommandTests
     }
 
     [Fact]
+    public void MailMergeRunsOnTheRecipientsItIsGiven()
+    {
+        using var fonts = new CoreFonts();
+        using var ed = CoreEditor.Open(EngineTests.Text("받는 분: "), fonts);
+        Assert.True(ed.Command("WordFieldInsert", EngineTests.At(0, 6), """{"Instruction":"MERGEFIELD 이름"}""").Ok);
+        var source = CoreWordMerge.FromCsv("이름,주소\n김,서울\n이,부산\n"u8);
+        Assert.Equal("병합 오류가 없습니다.", CoreWordReports.Feedback("WordMergeCheck", ed.Command("WordMergeCheck", EngineTests.At(0, 0), source.ToJsonString())));
+        var preview = ed.Command("WordMergePreview", EngineTests.At(0, 0), new JsonObject { ["Columns"] = source["Columns"]!.DeepClone(), ["Records"] = source["Records"]!.DeepClone(), ["Record"] = 2 }.ToJsonString());
+        Assert.Equal("레코드 2/2 미리 보기", CoreWordReports.Feedback("WordMergePreview", preview));
+        Assert.Equal("받는 분: 이", ed.ParagraphText(Pos.Body(0, 0)));
+        var body = CoreWordMerge.Recipients(source, [true, false], "");
+        body["Records"] = source["Records"]!.DeepClone();
+        Assert.Equal("레코드 1개를 병합했습니다.", CoreWordReports.Feedback("WordMergeFinish", ed.Command("WordMergeFinish", EngineTests.At(0, 0), body.ToJsonString())));
+        var missing = ed.Command("WordMergeCheck", EngineTests.At(0, 0), """{"Columns":["주소"],"Records":[]}""");
+        Assert.Equal(["이름"], missing.Data!["missing_columns"]!.AsArray().Select(x => (string)x!));
+    }
+
+    [Fact]
     public void FeedbackSpeaksForEachAction()
     {
         InputResult Ok(string data) => new(true, true, null, JsonNode.Parse(data), "msg", null);

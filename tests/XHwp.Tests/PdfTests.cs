@@ -10,9 +10,11 @@ public class PdfTests
     static string Stream(int id, string content) => $"{id} 0 obj << /Length {content.Length} >>\nstream\n{content}\nendstream endobj\n";
 
     static byte[] TwoPages(string trailer = "") => Encoding.Latin1.GetBytes(
-        "%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R >> endobj\n" +
+        "%PDF-1.4\n1 0 obj << /Type /Catalog /Pages 2 0 R /Outlines 7 0 R >> endobj\n" +
         "2 0 obj << /Type /Pages /Kids [3 0 R 4 0 R] /Count 2 /MediaBox [0 0 200 100] >> endobj\n" +
-        "3 0 obj << /Type /Page /Parent 2 0 R /Contents 5 0 R >> endobj\n" +
+        "3 0 obj << /Type /Page /Parent 2 0 R /Contents 5 0 R /Annots [9 0 R] >> endobj\n" +
+        "7 0 obj << /Type /Outlines /First 8 0 R >> endobj\n8 0 obj << /Title (Part two) /Dest [4 0 R /Fit] >> endobj\n" +
+        "9 0 obj << /Type /Annot /Subtype /Link /Rect [10 10 60 30] /A << /S /URI /URI (https://example.com/) >> >> endobj\n" +
         "4 0 obj << /Type /Page /Parent 2 0 R /Rotate 90 /Contents 6 0 R >> endobj\n" +
         Stream(5, "BT /F1 10 Tf 20 50 Td (Hello World) Tj ET") + Stream(6, "BT /F1 10 Tf 20 30 Td [(Second) -250 (!)] TJ ET") +
         $"trailer << /Root 1 0 R {trailer}>>\n%%EOF\n");
@@ -28,6 +30,8 @@ public class PdfTests
         var hit = Assert.Single(pdf.Find(0, "world", matchCase: false, wholeWord: true));
         Assert.Equal(20 + 6 * 5, (double)hit!["x"]!);
         Assert.Empty(pdf.Find(0, "world", matchCase: true, wholeWord: false));
+        Assert.Equal(("Part two", 1), ((string)pdf.Outline()[0]!["title"]!, (int)pdf.Outline()[0]!["page"]!));
+        Assert.Equal(("https://example.com/", 50.0), ((string)pdf.Links(0)["links"]![0]!["uri"]!, (double)pdf.Links(0)["links"]![0]!["w"]!));
 
         var px = pdf.Render(0, 2)!;
         Assert.Equal((400, 200), (px.Width, px.Height));

@@ -68,7 +68,6 @@ public static unsafe class Gdi
     [DllImport("gdi32.dll")] public static extern bool EndPath(nint dc);
     [DllImport("gdi32.dll")] public static extern bool PolyDraw(nint dc, POINT* points, byte* types, int count);
     [DllImport("gdi32.dll")] public static extern bool FillPath(nint dc);
-    [DllImport("gdi32.dll")] public static extern bool StrokePath(nint dc);
     [DllImport("gdi32.dll")] public static extern bool StrokeAndFillPath(nint dc);
     [DllImport("gdi32.dll")] public static extern int SetPolyFillMode(nint dc, int mode);
     [DllImport("gdi32.dll")] public static extern int SaveDC(nint dc);
