@@ -19,6 +19,7 @@ sealed unsafe class Dc
     public nint Graphics, Bitmap = Gdi.StockBitmap, Brush = Gdi.StockBrush, Pen = Gdi.StockPen, Font = Gdi.StockFont;
     public uint TextColor, TextAlign;
     public int FillMode = 1, BkMode = 2, CurX, CurY;
+    public readonly int Thread = Environment.CurrentManagedThreadId;
     public List<int> PathPoints = [];
     public List<byte> PathTypes = [];
     public List<(nint Bitmap, nint Brush, nint Pen, nint Font, uint TextColor, uint TextAlign, int FillMode, uint State)> Saved = [];
@@ -109,10 +110,12 @@ static unsafe class Gdi
         return 1;
     }
 
+    /// <summary>Flushes the drawing of the calling thread's DCs, as GDI's batch is per thread.</summary>
     [UnmanagedCallersOnly(EntryPoint = "GdiFlush")]
     static int GdiFlush()
     {
-        lock (Objects) foreach (var dc in Objects.Values.OfType<Dc>()) if (dc.Graphics != 0) GdipFlush(dc.Graphics, 1);
+        var me = Environment.CurrentManagedThreadId;
+        lock (Objects) foreach (var dc in Objects.Values.OfType<Dc>()) if (dc.Graphics != 0 && dc.Thread == me) GdipFlush(dc.Graphics, 1);
         return 1;
     }
 
