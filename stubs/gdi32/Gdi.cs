@@ -22,7 +22,7 @@ sealed unsafe class Dc
     public readonly int Thread = Environment.CurrentManagedThreadId;
     public List<int> PathPoints = [];
     public List<byte> PathTypes = [];
-    public List<(nint Bitmap, nint Brush, nint Pen, nint Font, uint TextColor, uint TextAlign, int FillMode, uint State)> Saved = [];
+    public List<(nint Brush, nint Pen, nint Font, uint TextColor, uint TextAlign, int FillMode, uint State)> Saved = [];
     // a printer DC's sheet
     public bool Printer;
     public byte* Sheet;
@@ -186,7 +186,7 @@ static unsafe class Gdi
         if (D(h) is not { } dc) return 0;
         uint state = 0;
         if (dc.Graphics != 0) GdipSaveGraphics(dc.Graphics, &state);
-        dc.Saved.Add((dc.Bitmap, dc.Brush, dc.Pen, dc.Font, dc.TextColor, dc.TextAlign, dc.FillMode, state));
+        dc.Saved.Add((dc.Brush, dc.Pen, dc.Font, dc.TextColor, dc.TextAlign, dc.FillMode, state));
         return dc.Saved.Count;
     }
 

@@ -11,7 +11,6 @@ sealed unsafe class Fonts
     public const float Upem = 1000;
     public sealed class Face { public required string Family; public byte* Data; public nuint Len; }
     public readonly List<Face> Faces = [];
-    public uint CompatRows, FontMapBytes, FontInfoBytes;
 
     public uint Add(byte[] data, string family)
     {
@@ -86,15 +85,16 @@ static unsafe class FontExports
         return n;
     }
 
+    /// <summary>Hancom's FontMap.dat and fontinfo.dat change nothing in the stand-in's layout.</summary>
     [UnmanagedCallersOnly(EntryPoint = "xhwp_fonts_load_fontmap")]
-    static void LoadFontMap(XhwpFonts* f, byte* data, nuint len) => F(f).FontMapBytes = (uint)len;
+    static void LoadFontMap(XhwpFonts* f, byte* data, nuint len) { }
 
     [UnmanagedCallersOnly(EntryPoint = "xhwp_fonts_load_fontinfo")]
-    static void LoadFontInfo(XhwpFonts* f, byte* data, nuint len) => F(f).FontInfoBytes = (uint)len;
+    static void LoadFontInfo(XhwpFonts* f, byte* data, nuint len) { }
 
     [UnmanagedCallersOnly(EntryPoint = "xhwp_fonts_load_compat_map")]
     static uint LoadCompatMap(XhwpFonts* f, sbyte* tsv) =>
-        F(f).CompatRows = (uint)(N.S(tsv) ?? "").Split('\n').Count(l => l.StartsWith("map\t", StringComparison.Ordinal));
+        (uint)(N.S(tsv) ?? "").Split('\n').Count(l => l.StartsWith("map\t", StringComparison.Ordinal));
 
     [UnmanagedCallersOnly(EntryPoint = "xhwp_fonts_face_data")]
     static byte* FaceData(XhwpFonts* f, uint face, uint* ttcIndex, nuint* len)
