@@ -17,4 +17,10 @@ public class CanvasMetricsTests
         Assert.Equal(272, p.Width);
         Assert.Equal(431.85, p.Height, 6);
     }
+
+    [Fact]
+    public void PageDeviceRectGivesEdgesUpAndTheSize()
+    {
+        Assert.Equal((11, 21, 100, 200), CanvasMetrics.PageDeviceRect(10.2, 20.5, 110.2, 220.5));
+    }
 }

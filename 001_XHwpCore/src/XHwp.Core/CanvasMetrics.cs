@@ -71,7 +71,7 @@ public static class CanvasMetrics
 	public static double PageFitZoom(double pageW,double pageH,int perRow,double viewW,double viewH)=>FitZoom(pageW,pageH,perRow,1,viewW,viewH);
 	public static double WidthFitZoom(double docWidthPaper,double viewW)=>WholePercent(viewW/System.Math.Max(docWidthPaper,1)/ScreenPerPaper);
 	/// <summary>Device rectangle from page paper bounds to actually rasterized page pixels.</summary>
-	public static (int x,int y,int w,int h)PageDeviceRect(double x0,double y0,double x1,double y1)=>(Up(x0),Up(y0),Up(x1),Up(y1));
+	public static (int x,int y,int w,int h)PageDeviceRect(double x0,double y0,double x1,double y1)=>(Up(x0),Up(y0),Up(x1)-Up(x0),Up(y1)-Up(y0));
 	/// <summary>Four L-shaped corner mark segments. Returned as inclusive device cells (x,y,w,h).</summary>
 	public static List<(int x,int y,int w,int h)> CornerMarkCells(double bx0,double by0,double bx1,double by1,double lengthDevice){
 		var outs=new List<(int,int,int,int)>();

@@ -55,7 +55,7 @@ public sealed class PageBitmap : IDisposable
     public unsafe void Clear(Color c)
     {
         Gdi.GdiFlush();
-        uint argb = (uint)c.B | ((uint)c.G << 8) | ((uint)c.R << 16);
+        uint argb = (uint)c.B | ((uint)c.G << 8) | ((uint)c.R << 16) | ((uint)c.A << 24);
         new Span<uint>(Bits, Width * Height).Fill(argb);
     }
 
