@@ -5,7 +5,7 @@ namespace XHwp.Tests;
 /// <summary>The stand-in printer: the spooler stand-in serves the printer that PRINTER names.</summary>
 static class StandIn
 {
-    public const string Printer = "XHwp Test Printer";
+    public const string Printer = "XHwpTestPrinter";
 
     [DllImport("libc")] static extern int setenv(string name, string value, int overwrite);
 
