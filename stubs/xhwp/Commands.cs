@@ -2,7 +2,8 @@
 // document model, the clipboard and the outline. The command ids it knows:
 //   WordGotoHeader, WordGotoFooter, WordHeaderFooterGallery {Target: "header"|"footer", Text}
 //   WordFieldInsert {Instruction, Result}, WordFieldUpdate (DATE \@ "fmt", MERGEFIELD name)
-//   WordMergeCheck / WordMergePreview {Record} / WordMergeFinish, with {Columns, Records, Excluded}
+//   WordMergeCheck / WordMergePreview {Record} / WordMergeFinish {Excluded}, with {Columns, Records}:
+//   the editor keeps the last source a body gave, and Finish merges its records less the excluded
 //   WordHyphenation {Auto}, WordThemeEffects {Design}
 // and those of Review.cs. Any other id answers ok: false.
 using System.Globalization;
@@ -21,6 +22,7 @@ sealed partial class Editor
     public sealed class Field { public uint Para, Off, Len; public required string Instruction; }
     public readonly List<Field> Fields = [];
     public readonly JsonObject Settings = new() { ["auto"] = false, ["design"] = "soft" };
+    JsonObject _mergeSource = [];
 
     static XhwpPos Sub(ushort cell) { var p = new XhwpPos { depth = 1 }; p.path[0] = new XhwpCellStep { cell = cell }; return p; }
 
@@ -77,7 +79,7 @@ sealed partial class Editor
             }
             case "WordMergeCheck":
             {
-                var columns = Columns(p);
+                var columns = Columns(Source(p));
                 var missing = MergeNames().Where(n => !columns.Contains(n)).Distinct().Select(n => (JsonNode)n).ToArray();
                 return Result(true, false, caret, data: new JsonObject
                 {
@@ -86,9 +88,9 @@ sealed partial class Editor
             }
             case "WordMergePreview":
             {
-                var records = p["Records"] as JsonArray ?? [];
+                var records = Source(p)["Records"] as JsonArray ?? [];
                 int record = (int)N.Num(p["Record"]);
-                var columns = Columns(p);
+                var columns = Columns(_mergeSource);
                 int n = UpdateFields(f => MergeName(f.Instruction) is { } name
                     ? record > 0 && record <= records.Count ? Value(columns, records[record - 1], name) : $"«{name}»"
                     : null);
@@ -96,7 +98,7 @@ sealed partial class Editor
             }
             case "WordMergeFinish":
             {
-                var records = p["Records"] as JsonArray ?? [];
+                var records = Source(p)["Records"] as JsonArray ?? [];
                 var excluded = (p["Excluded"] as JsonArray ?? []).Select(x => (int)N.Num(x)).ToHashSet();
                 return Result(true, false, caret, data: new JsonObject { ["records"] = Enumerable.Range(0, records.Count).Count(i => !excluded.Contains(i)) });
             }
@@ -108,6 +110,14 @@ sealed partial class Editor
                 return Result(true, true, caret, data: new JsonObject { ["design"] = Settings["design"]!.DeepClone() });
         }
         return ReviewCommand(id, ctx, p) ?? Result(false, false, message: $"알 수 없는 명령입니다: {id}");
+    }
+
+    /// <summary>The merge source: the Columns and Records a body gives, kept for the merge commands after it.</summary>
+    JsonObject Source(JsonObject p)
+    {
+        if (p["Columns"] != null || p["Records"] != null)
+            _mergeSource = new JsonObject { ["Columns"] = p["Columns"]?.DeepClone(), ["Records"] = p["Records"]?.DeepClone() };
+        return _mergeSource;
     }
 
     static string? MergeName(string instruction) =>

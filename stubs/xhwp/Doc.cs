@@ -38,7 +38,8 @@ sealed class Doc
 
     public static byte[] Blank => "\n"u8.ToArray();
 
-    public byte[] Plain() => Encoding.UTF8.GetBytes(string.Join("\n", Body) + "\n");
+    /// <summary>The text as saved: the U+FFFC anchors of the session's controls are not in it.</summary>
+    public byte[] Plain() => Encoding.UTF8.GetBytes(string.Join("\n", Body).Replace("\uFFFC", "") + "\n");
 
     public Doc Clone() => new() { Body = [.. Body], Subs = Subs.ToDictionary(kv => kv.Key, kv => kv.Value.ToList()) };
 

@@ -12,7 +12,7 @@ sealed partial class Editor
     public bool ReadOnly;
     public string? Password;
     public (XhwpPos At, string Text)? Composition;
-    readonly Stack<(Doc Doc, XhwpPos Caret)> _undo = new(), _redo = new();
+    readonly Stack<(Doc Doc, XhwpPos Caret, ReviewState Review)> _undo = new(), _redo = new();
     string? _lastKind;
     bool _runOpen;
     int _group;
@@ -24,13 +24,15 @@ sealed partial class Editor
     public int UndoDepth => _undo.Count;
 
     /// <summary>Runs one change of the document: one undo step, unless it continues a typing run or
-    /// lies inside a group; raises the generation and notes the changed pages and live ops.</summary>
+    /// lies inside a group; raises the generation and notes the changed pages and live ops. A change
+    /// that answers null was refused and changed nothing: it is no step.</summary>
     public T Mutate<T>(string kind, XhwpPos at, Func<T> change)
     {
-        var before = Doc.Clone();
+        var (before, review) = (Doc.Clone(), Kept());
         bool merge = _group > 0 || (kind == "type" && _lastKind == "type" && _runOpen);
         var result = change();
-        if (!merge) { _undo.Push((before, at)); _redo.Clear(); }
+        if (result is null) return result;
+        if (!merge) { _undo.Push((before, at, review)); _redo.Clear(); }
         _lastKind = kind; _runOpen = kind == "type";
         Committed(before);
         return result;
@@ -48,20 +50,21 @@ sealed partial class Editor
     partial void OnCommitted(Doc before);
 
     public void EndTypingRun() => _runOpen = false;
-    public void BeginGroup() { if (_group++ == 0) { _undo.Push((Doc.Clone(), default)); _redo.Clear(); _lastKind = "group"; } }
+    public void BeginGroup() { if (_group++ == 0) { _undo.Push((Doc.Clone(), default, Kept())); _redo.Clear(); _lastKind = "group"; } }
     public void EndGroup() { if (_group > 0) _group--; }
 
     public bool Undo(out XhwpPos caret) => Step(_undo, _redo, out caret);
     public bool Redo(out XhwpPos caret) => Step(_redo, _undo, out caret);
 
-    bool Step(Stack<(Doc, XhwpPos)> from, Stack<(Doc, XhwpPos)> to, out XhwpPos caret)
+    bool Step(Stack<(Doc, XhwpPos, ReviewState)> from, Stack<(Doc, XhwpPos, ReviewState)> to, out XhwpPos caret)
     {
         caret = default;
         if (from.Count == 0) return false;
-        var (doc, at) = from.Pop();
-        to.Push((Doc, at));
+        var (doc, at, review) = from.Pop();
+        to.Push((Doc, at, Kept()));
         var before = Doc;
         Doc = doc;
+        Restore(review);
         _lastKind = null;
         Committed(before);
         caret = Clamp(at);
@@ -91,13 +94,16 @@ sealed partial class Editor
         var prefix = list[(int)a.para][..(int)a.off];
         var suffix = list[(int)b.para][(int)b.off..];
         var fresh = parts.Select((s, i) => (i == 0 ? prefix : "") + s + (i == parts.Length - 1 ? suffix : "")).ToList();
-        list.RemoveRange((int)a.para, (int)(b.para - a.para) + 1);
-        list.InsertRange((int)a.para, fresh);
         var end = a;
         end.para = a.para + (uint)parts.Length - 1;
         end.off = (uint)(parts.Length == 1 ? a.off + parts[0].Length : parts[^1].Length);
+        if (ReferenceEquals(list, Doc.Body)) Moving(a, b, end);
+        list.RemoveRange((int)a.para, (int)(b.para - a.para) + 1);
+        list.InsertRange((int)a.para, fresh);
         return end;
     }
+
+    partial void Moving(XhwpPos a, XhwpPos b, XhwpPos end);
 
     // ---- input through a context ----
 
@@ -116,7 +122,7 @@ sealed partial class Editor
     {
         if (ReadOnly) return ReadOnlyAnswer;
         var (a, c) = (N.Pos(ctx?["anchor"] ?? ctx?["caret"]), N.Pos(ctx?["caret"]));
-        var end = Mutate("type", Before(a, c) ? a : c, () => TypedReplace(a, c, text));
+        var end = Mutate("type", Before(a, c) ? a : c, () => TypedReplace(a, c, text) is { } typed ? Corrected(typed, text) : (XhwpPos?)null);
         return end is { } e ? Result(true, true, e) : Result(false, false, message: "선택 범위가 한 목록 안에 있지 않습니다.");
     }
 
@@ -142,7 +148,26 @@ sealed partial class Editor
         }
         var start = Before(a, c) ? a : c;
         var end = Mutate("delete", start, () => TypedReplace(a, c, ""));
-        return Result(true, true, end);
+        return end is { } e ? Result(true, true, e) : Result(false, false, message: "선택 범위가 한 목록 안에 있지 않습니다.");
+    }
+
+    /// <summary>Quick-correct: a space or line end typed right after a word that is a key of the table
+    /// replaces the word with its value. Answers where the typing ends then.</summary>
+    XhwpPos Corrected(XhwpPos end, string typed)
+    {
+        if (typed.Length == 0 || typed[^1] is not (' ' or '\n' or '\r')) return end;
+        var at = end;
+        if (typed[^1] == ' ') at.off--;
+        else { at.para--; at.off = (uint)Doc.Text(at)!.Length; }
+        var text = Doc.Text(at)!;
+        int s = (int)at.off;
+        while (s > 0 && !char.IsWhiteSpace(text[s - 1])) s--;
+        string? value;
+        lock (Lang.Gate) Lang.QuickCorrect.TryGetValue(text[s..(int)at.off], out value);
+        if (value == null) return end;
+        TypedReplace(at with { off = (uint)s }, at, value);
+        if (end.para == at.para) end.off = (uint)(end.off + value.Length - (at.off - s));
+        return end;
     }
 
     /// <summary>A replace made by typing or deleting (tracked when tracking is on).</summary>

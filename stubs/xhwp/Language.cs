@@ -85,7 +85,8 @@ static class Lang
             foreach (var f in Rows(tsv).Where(f => f.Length >= 2 && f[0].Length > 0 && f[1].Length > 0))
             {
                 if (!Hanja.TryGetValue(f[0], out var list)) Hanja[f[0]] = list = [];
-                if (!list.Any(x => x.Hanja == f[1])) list.Add((f[1], f.Length > 2 ? f[2] : ""));
+                if (list.Any(x => x.Hanja == f[1])) continue;
+                list.Add((f[1], f.Length > 2 ? f[2] : ""));
                 n++;
             }
         return n;

@@ -16,7 +16,7 @@ namespace XHwpStub;
 
 sealed partial class Editor
 {
-    public sealed class Memo { public ulong Id; public uint Para; public XhwpPos Start; public required string Author, Date; }
+    public sealed class Memo { public ulong Id; public uint Para; public XhwpPos Start; public required string Author, Date; public Memo Copy() => (Memo)MemberwiseClone(); }
     public sealed class Picture { public uint Para; public ushort Ctrl, Bin; public int X, Y, W, H; }
     public sealed class Bin { public ushort Id; public byte[]? Data; public string? Abs, Rel; public unsafe byte* Native; }
 
@@ -31,6 +31,41 @@ sealed partial class Editor
     ulong _nextId = 1, _client;
     bool _collab, _applying;
     readonly JsonArray _ops = [];
+
+    /// <summary>The review state that undo and redo restore with the text.</summary>
+    public sealed record ReviewState(List<Memo> Memos, List<(string Name, XhwpPos At)> Bookmarks, List<JsonObject> Changes);
+
+    ReviewState Kept() => new([.. Memos.Select(m => m.Copy())], [.. Bookmarks], [.. Changes.Select(c => (JsonObject)c.DeepClone())]);
+
+    void Restore(ReviewState r)
+    {
+        Memos.Clear(); Memos.AddRange(r.Memos);
+        Bookmarks.Clear(); Bookmarks.AddRange(r.Bookmarks);
+        Changes.Clear(); Changes.AddRange(r.Changes);
+    }
+
+    /// <summary>Where a body position stands once [a, b) has become text that ends at end: before the
+    /// edit it stays, inside the removed text it goes to a, after it it moves with the text's end.</summary>
+    static XhwpPos Follow(XhwpPos p, XhwpPos a, XhwpPos b, XhwpPos end)
+    {
+        if (p.depth != 0 || !Before(a, p)) return p;
+        if (Before(p, b)) return a;
+        if (p.para == b.para) p.off = p.off - b.off + end.off;
+        p.para = p.para - b.para + end.para;
+        return p;
+    }
+
+    /// <summary>Memos (with their bodies' keys), bookmarks and tracked changes follow an edit of the body.</summary>
+    partial void Moving(XhwpPos a, XhwpPos b, XhwpPos end)
+    {
+        var anchors = Memos.Select(m => Follow(Start(m), a, b, end).para).ToList();
+        var lists = Memos.Select(MemoList).ToList();
+        foreach (var m in Memos) Doc.Subs.Remove((m.Para, MemoCtrl(m), Doc.MemoCell));
+        for (int i = 0; i < Memos.Count; i++) (Memos[i].Para, Memos[i].Start) = (anchors[i], Follow(Memos[i].Start, a, b, end));
+        for (int i = 0; i < Memos.Count; i++) Doc.Subs[(Memos[i].Para, MemoCtrl(Memos[i]), Doc.MemoCell)] = lists[i];
+        for (int i = 0; i < Bookmarks.Count; i++) Bookmarks[i] = (Bookmarks[i].Name, Follow(Bookmarks[i].At, a, b, end));
+        foreach (var c in Changes) (c["pos"], c["end"]) = (N.Json(Follow(N.Pos(c["pos"]), a, b, end)), N.Json(Follow(N.Pos(c["end"]), a, b, end)));
+    }
 
     static string Now(JsonObject p) => (string?)p["DateTime"] ?? DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);
 
@@ -61,8 +96,12 @@ sealed partial class Editor
             {
                 var name = (string?)p["Name"] ?? "";
                 if (name.Length == 0) return Result(false, false, message: "책갈피 이름이 없습니다.");
-                Bookmarks.RemoveAll(x => x.Name == name);
-                if (p["Remove"] is not JsonValue r || !r.GetValue<bool>()) Bookmarks.Add((name, Clamp(caret)));
+                Mutate("bookmark", caret, () =>
+                {
+                    Bookmarks.RemoveAll(x => x.Name == name);
+                    if (p["Remove"] is not JsonValue r || !r.GetValue<bool>()) Bookmarks.Add((name, Clamp(caret)));
+                    return 0;
+                });
                 return Result(true, true, caret);
             }
             case "WordInsertPicture":

@@ -60,7 +60,6 @@ public class CommandTests
         Assert.Equal("레코드 2/2 미리 보기", CoreWordReports.Feedback("WordMergePreview", preview));
         Assert.Equal("받는 분: 이", ed.ParagraphText(Pos.Body(0, 0)));
         var body = CoreWordMerge.Recipients(source, [true, false], "");
-        body["Records"] = source["Records"]!.DeepClone();
         Assert.Equal("레코드 1개를 병합했습니다.", CoreWordReports.Feedback("WordMergeFinish", ed.Command("WordMergeFinish", EngineTests.At(0, 0), body.ToJsonString())));
         var missing = ed.Command("WordMergeCheck", EngineTests.At(0, 0), """{"Columns":["주소"],"Records":[]}""");
         Assert.Equal(["이름"], missing.Data!["missing_columns"]!.AsArray().Select(x => (string)x!));
