@@ -142,7 +142,8 @@ static unsafe class Gdi
         return Add(new Font { Face = face, Height = Math.Abs(lf[0]), Bold = lf[4] >= 600, Italic = ((byte*)lf)[20] != 0 });
     }
 
-    /// <summary>Loads the font into a private libgdiplus collection; 0 when libgdiplus cannot read it.</summary>
+    /// <summary>Loads the font into a private libgdiplus collection; 0 when libgdiplus cannot read it. Its
+    /// bytes, kept in a file, also join fontconfig's application fonts, where ExtTextOutW finds its face.</summary>
     [UnmanagedCallersOnly(EntryPoint = "AddFontMemResourceEx")]
     static nint AddFontMemResourceEx(void* data, uint size, nint reserved, uint* count)
     {
@@ -153,6 +154,7 @@ static unsafe class Gdi
         if (GdipPrivateAddMemoryFont(coll, data, (int)size) != 0 || GdipGetFontCollectionFamilyCount(coll, &n) != 0 || n == 0)
         { GdipDeletePrivateFontCollection(&coll); *count = 0; return 0; }
         *count = (uint)n;
+        AddAppFont(new ReadOnlySpan<byte>(data, (int)size));
         return Add(new FontResource { Collection = coll });
     }
 

@@ -1,5 +1,6 @@
 // The flat GDI+ calls of Debian's libgdiplus that the GDI stand-in hands its drawing on to.
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 
 namespace GdiStub;
 
@@ -55,6 +56,28 @@ static unsafe class GdiPlus
     [DllImport(Lib)] public static extern int GdipGetFontCollectionFamilyCount(nint collection, int* count);
     [DllImport(Lib)] public static extern int GdipDeletePrivateFontCollection(nint* collection);
     [DllImport(Lib)] public static extern int GdipSaveImageToFile(nint image, char* file, Guid* encoder, nint parameters);
+
+    [DllImport(Lib)] static extern int GdipNewInstalledFontCollection(nint* collection);
+    [DllImport("libfontconfig.so.1")] static extern int FcConfigAppFontAddFile(nint config, string file);
+    [DllImport("libpangoft2-1.0.so.0")] static extern void pango_fc_font_map_config_changed(nint fontMap);
+
+    static readonly HashSet<string> AppFonts = [];
+
+    /// <summary>Adds font bytes, as a file named by their hash, to fontconfig's application fonts once, and
+    /// has the pango font map of libgdiplus's installed collection (the third field of its collection)
+    /// list its fonts anew.</summary>
+    public static void AddAppFont(ReadOnlySpan<byte> font)
+    {
+        var file = Path.Combine(Path.GetTempPath(), $"xhwp-gdi-{Convert.ToHexString(SHA256.HashData(font))}.ttf");
+        lock (AppFonts)
+        {
+            if (!AppFonts.Add(file)) return;
+            File.WriteAllBytes(file, font.ToArray());
+            FcConfigAppFontAddFile(0, file);
+            nint installed;
+            if (GdipNewInstalledFontCollection(&installed) == 0) pango_fc_font_map_config_changed(((nint*)installed)[2]);
+        }
+    }
 
     public static readonly Guid PngEncoder = new("557cf406-1a04-11d3-9a73-0000f81ef32e");
 

@@ -202,7 +202,8 @@ static unsafe class FormatExports
 
 static class Csv
 {
-    /// <summary>RFC 4180 rows: quoted fields may hold the delimiter, quotes ("") and newlines.</summary>
+    /// <summary>RFC 4180 rows: quoted fields may hold the delimiter, quotes ("") and newlines. A blank
+    /// line is an empty row; only a final line end adds none.</summary>
     public static List<List<string>> Parse(string text, char delim)
     {
         var rows = new List<List<string>>();
@@ -224,7 +225,7 @@ static class Csv
             else if (c is '\n' or '\r')
             {
                 if (c == '\r' && i + 1 < text.Length && text[i + 1] == '\n') i++;
-                if (any || field.Length > 0) { row.Add(field.ToString()); rows.Add(row); }
+                row.Add(field.ToString()); rows.Add(row);
                 row = []; field.Clear(); any = false;
             }
             else { field.Append(c); any = true; }

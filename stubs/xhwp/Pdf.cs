@@ -1,7 +1,8 @@
 // A plain stand-in for the xhwp engine's PDF side (no pdfium): it reads the plain PDFs that it writes
 // and small hand-made ones (page objects in order, /MediaBox, /Rotate, content streams plain or
 // Flate, the text of Tj/TJ/'/" at their Td/Tm positions, /Outlines titles and /Link URIs), and
-// writes a document back as a plain PDF. Rendering paints each text run's box dark on white.
+// writes a document back as a plain PDF. Rendering paints each text run's box dark on white, turned
+// by the page's rotation.
 // Operations of pdfdoc_call: {op: "rotate", page, angle}, {op: "delete", pages: [...]}; others
 // answer {ok: false, error}.
 using System.Globalization;
@@ -31,7 +32,7 @@ sealed class PdfDoc
     public List<PdfPage> Pages = [];
     public List<(string Title, int Page, int Depth)> Outline = [];
     public JsonObject Meta = [];
-    public bool Annotations = true;
+    public bool Annotations = true, Tagged;
 
     static readonly Encoding Latin1 = Encoding.Latin1;
 
@@ -77,6 +78,7 @@ sealed class PdfDoc
         if (!objs.TryGetValue(rootId, out var root)) { error = "PDF의 문서 목록(/Root)을 찾을 수 없습니다."; return null; }
 
         var doc = new PdfDoc();
+        doc.Tagged = Regex.IsMatch(Ref(root.Dict, "MarkInfo") is { } markId && objs.TryGetValue(markId, out var mark) ? mark.Dict : root.Dict, @"/Marked\s+true");
         var pageIds = new List<int>();
         void Walk(int id, float[]? box, int rotate, int depth)
         {
@@ -236,15 +238,24 @@ sealed class PdfDoc
                 $"/Resources << /Font << /F1 {fontAt} 0 R >>{xobj} >>{(annots.Count > 0 ? " /Annots [" + string.Join(" ", annots.Select(a => $"{a} 0 R")) + "]" : "")} >>"));
         }
         var map = which.Select((old, i) => (old, i)).ToDictionary(x => x.old, x => x.i);
-        var items = Outline.Where(o => o.Depth == 0 && map.ContainsKey(o.Page)).ToList();
+        var items = Outline.Where(o => map.ContainsKey(o.Page)).ToList();
         string outlines = "";
         if (items.Count > 0)
         {
-            int first = objs.Count + 2;
-            int outAt = Add($"<< /Type /Outlines /First {first} 0 R /Last {first + items.Count - 1} 0 R /Count {items.Count} >>");
+            // each item's parent is the last item before it that is less deep (-1: the outline root)
+            int outAt = objs.Count + 1;
+            var parent = Enumerable.Range(0, items.Count).Select(i => Enumerable.Range(0, i).LastOrDefault(j => items[j].Depth < items[i].Depth, -1)).ToList();
+            int At(int i) => i < 0 ? outAt : outAt + 1 + i;
+            List<int> Under(int p) => Enumerable.Range(0, items.Count).Where(i => parent[i] == p).ToList();
+            string Children(int p) => Under(p) is { Count: > 0 } c ? $" /First {At(c[0])} 0 R /Last {At(c[^1])} 0 R /Count {c.Count}" : "";
+            Add($"<< /Type /Outlines{Children(-1)} >>");
             for (int i = 0; i < items.Count; i++)
-                Add($"<< /Title {Lit(items[i].Title)} /Parent {outAt} 0 R /Dest [{kids[map[items[i].Page]]} 0 R /Fit]"
-                    + (i > 0 ? $" /Prev {first + i - 1} 0 R" : "") + (i + 1 < items.Count ? $" /Next {first + i + 1} 0 R" : "") + " >>");
+            {
+                var siblings = Under(parent[i]);
+                int k = siblings.IndexOf(i);
+                Add($"<< /Title {Lit(items[i].Title)} /Parent {At(parent[i])} 0 R /Dest [{kids[map[items[i].Page]]} 0 R /Fit]{Children(i)}"
+                    + (k > 0 ? $" /Prev {At(siblings[k - 1])} 0 R" : "") + (k + 1 < siblings.Count ? $" /Next {At(siblings[k + 1])} 0 R" : "") + " >>");
+            }
             outlines = $" /Outlines {outAt} 0 R";
         }
         int infoAt = Add("<< " + string.Concat(Meta.Select(kv => $"/{kv.Key} {Lit((string?)kv.Value ?? "")} ")) + "/Producer (xhwp stand-in) >>");
@@ -269,6 +280,24 @@ sealed class PdfDoc
         return s.ToArray();
     }
 
+    /// <summary>Bookmarks follow the pages: those from a page on move by the count inserted there
+    /// (or removed, when negative).</summary>
+    public void Moved(int from, int by) => Outline = [.. Outline.Select(o => (o.Title, o.Page >= from ? o.Page + by : o.Page, o.Depth))];
+
+    /// <summary>Deletes pages: a bookmark to one of them goes and its children take its place; the
+    /// bookmarks after them move up.</summary>
+    public void Delete(List<int> pages)
+    {
+        foreach (var p in pages.OrderDescending()) Pages.RemoveAt(p);
+        for (int i = 0; i < Outline.Count; i++)
+            if (pages.Contains(Outline[i].Page))
+            {
+                for (int j = i + 1; j < Outline.Count && Outline[j].Depth > Outline[i].Depth; j++) Outline[j] = Outline[j] with { Depth = Outline[j].Depth - 1 };
+                Outline.RemoveAt(i--);
+            }
+        foreach (var p in pages.OrderDescending()) Moved(p + 1, -1);
+    }
+
     /// <summary>A page for each group of lines, top to bottom, in 12-point Helvetica.</summary>
     public static PdfDoc OfLines(IEnumerable<IEnumerable<string>> pages, float w = 595, float h = 842)
     {
@@ -286,7 +315,7 @@ sealed class PdfDoc
     // ---- rendering ----
 
     /// <summary>RGBA pixels of the page at the scale: white, each run's box dark, links outlined blue
-    /// when annotations are on.</summary>
+    /// when annotations are on; turned clockwise by the page's rotation.</summary>
     public byte[] Render(int page, float scale, out int w, out int h)
     {
         var p = Pages[page];
@@ -305,7 +334,16 @@ sealed class PdfDoc
         }
         foreach (var run in p.Runs) Box(run.X, run.Y - run.Size * 0.2f, run.W, run.Size, 32, 32, 32, false);
         if (Annotations) foreach (var l in p.Links) Box(l.X, l.Y, l.W, l.H, 0, 0, 255, true);
-        return px;
+        if (p.Rotate is not (90 or 180 or 270)) return px;
+        (w, h) = p.Rotate == 180 ? (W, H) : (H, W);
+        var turned = new byte[px.Length];
+        for (int y = 0; y < H; y++)
+            for (int x = 0; x < W; x++)
+            {
+                var (tx, ty) = p.Rotate switch { 90 => (H - 1 - y, x), 180 => (W - 1 - x, H - 1 - y), _ => (y, W - 1 - x) };
+                Array.Copy(px, (y * W + x) * 4, turned, (ty * w + tx) * 4, 4);
+            }
+        return turned;
     }
 
     /// <summary>The size a JPEG declares in its first SOF marker.</summary>

@@ -31,7 +31,7 @@ static unsafe class PdfExports
     {
         ["ok"] = true, ["pageCount"] = D(d).Pages.Count,
         ["pages"] = new JsonArray(D(d).Pages.Select(p => (JsonNode)new JsonObject { ["width"] = p.W, ["height"] = p.H, ["rotation"] = p.Rotate }).ToArray()),
-        ["meta"] = D(d).Meta.DeepClone(), ["hasText"] = D(d).Pages.Any(p => p.Runs.Count > 0), ["tagged"] = false,
+        ["meta"] = D(d).Meta.DeepClone(), ["hasText"] = D(d).Pages.Any(p => p.Runs.Count > 0), ["tagged"] = D(d).Tagged,
     });
 
     [UnmanagedCallersOnly(EntryPoint = "xhwp_pdfdoc_page_count")] static uint PageCount(XhwpPdfDoc* d) => (uint)D(d).Pages.Count;
@@ -60,7 +60,8 @@ static unsafe class PdfExports
     {
         if (page >= D(d).Pages.Count) return null;
         var p = D(d).Pages[(int)page];
-        var px = D(d).Render((int)page, Math.Min(maxW / p.W, maxH / p.H), out var pw, out var ph);
+        var (fw, fh) = p.Rotate is 90 or 270 ? (p.H, p.W) : (p.W, p.H);
+        var px = D(d).Render((int)page, Math.Min(maxW / fw, maxH / fh), out var pw, out var ph);
         return Pixels(px, pw, ph, w, h, len);
     }
 
@@ -149,7 +150,7 @@ static unsafe class PdfExports
             {
                 var pages = (r["pages"] as JsonArray ?? []).Select(x => (int)N.Num(x)).Distinct().OrderDescending().ToList();
                 if (pages.Count == 0 || pages.Any(p => p < 0 || p >= doc.Pages.Count) || pages.Count == doc.Pages.Count) return N.Json(Fail("지울 수 없는 쪽입니다."));
-                foreach (var p in pages) doc.Pages.RemoveAt(p);
+                doc.Delete(pages);
                 return N.Json(new JsonObject { ["ok"] = true, ["pageCount"] = doc.Pages.Count });
             }
         }
@@ -163,7 +164,9 @@ static unsafe class PdfExports
         if (other == null) return N.Json(Fail(e!));
         var pages = N.J(pagesJson) is JsonArray a ? a.Select(x => (int)N.Num(x)).ToList() : Enumerable.Range(0, other.Pages.Count).ToList();
         if (pages.Any(p => p < 0 || p >= other.Pages.Count)) return N.Json(Fail("넣을 쪽이 없습니다."));
-        D(d).Pages.InsertRange((int)Math.Min(at, (uint)D(d).Pages.Count), pages.Select(p => other.Pages[p]));
+        int to = (int)Math.Min(at, (uint)D(d).Pages.Count);
+        D(d).Pages.InsertRange(to, pages.Select(p => other.Pages[p]));
+        D(d).Moved(to, pages.Count);
         return N.Json(new JsonObject { ["ok"] = true, ["inserted"] = pages.Count, ["pageCount"] = D(d).Pages.Count });
     }
 
@@ -174,7 +177,9 @@ static unsafe class PdfExports
         var k = N.S(kind);
         (int W, int H)? size = k == "rgba" ? (w > 0 && h > 0 && len == (nuint)(w * h * 4) ? ((int)w, (int)h) : null) : PdfDoc.JpegSize(bytes);
         if (size is not var (iw, ih)) return N.Json(Fail("그림을 읽을 수 없습니다."));
-        D(d).Pages.Insert((int)Math.Min(at, (uint)D(d).Pages.Count), new PdfPage { W = iw, H = ih, Image = (k == "rgba" ? "rgba" : "jpeg", bytes, iw, ih) });
+        int to = (int)Math.Min(at, (uint)D(d).Pages.Count);
+        D(d).Moved(to, 1);
+        D(d).Pages.Insert(to, new PdfPage { W = iw, H = ih, Image = (k == "rgba" ? "rgba" : "jpeg", bytes, iw, ih) });
         return N.Json(new JsonObject { ["ok"] = true, ["pageCount"] = D(d).Pages.Count });
     }
 

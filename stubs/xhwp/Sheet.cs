@@ -196,7 +196,7 @@ sealed unsafe class Sheet
                 var members = idx.Select(i => (JsonNode)Objects[i]).ToArray();
                 foreach (var i in idx.OrderDescending()) Objects.RemoveAt(i);
                 foreach (var m in members) ((JsonObject)m).Remove("index");
-                int g = AddObject("group", new JsonObject { ["members"] = new JsonArray(members), ["from"] = members[0]!["from"]?.DeepClone(), ["to"] = members[^1]!["to"]?.DeepClone() });
+                int g = AddObject("group", new JsonObject { ["members"] = new JsonArray(members), ["from"] = Anchor(members.Min(m => At(m!["from"]).X), members.Min(m => At(m!["from"]).Y)), ["to"] = Anchor(members.Max(m => At(m!["to"]).X), members.Max(m => At(m!["to"]).Y)) });
                 return Ok(new JsonObject { ["index"] = g });
             }
             case "ungroup_shape" when Obj(r["index"]) is { } o && (string?)o["kind"] == "group":
@@ -272,6 +272,10 @@ sealed unsafe class Sheet
         return Fail($"모르는 작업입니다: {(string?)r["op"]}");
     }
 
+    /// <summary>The point of an anchor [col, col offset (EMU), row, row offset (EMU)].</summary>
+    public static (double X, double Y) At(JsonNode? a) => a is JsonArray { Count: 4 } v
+        ? (N.Num(v[0]) * ColW + N.Num(v[1]) / (double)EmuPerHu, N.Num(v[2]) * RowH + N.Num(v[3]) / (double)EmuPerHu) : (0, 0);
+
     public static JsonArray Anchor(double x, double y)
     {
         int col = (int)Math.Max(0, x / ColW), row = (int)Math.Max(0, y / RowH);
@@ -341,11 +345,13 @@ static unsafe class SheetExports
     static byte* Render(XhwpSheet* s, uint w, uint h, uint zoom, uint top, uint left, nuint* len) =>
         w == 0 || h == 0 ? null : N.Bytes(S(s).Render((int)w, (int)h, zoom, (int)top, (int)left), len);
 
+    /// <summary>The cell under a point, and the topmost object whose anchored box holds it (-1 when none).</summary>
     [UnmanagedCallersOnly(EntryPoint = "xhwp_sheet_hit_json")]
     static sbyte* Hit(XhwpSheet* s, int x, int y)
     {
         int row = Math.Max(0, y / Sheet.RowH), col = Math.Max(0, x / Sheet.ColW);
-        return N.Json(new JsonObject { ["row"] = row, ["col"] = col, ["ref"] = Sheet.Ref(row, col), ["object"] = -1 });
+        int obj = S(s).Objects.FindLastIndex(o => Sheet.At(o["from"]) is var a && Sheet.At(o["to"]) is var b && x >= a.X && x < b.X && y >= a.Y && y < b.Y);
+        return N.Json(new JsonObject { ["row"] = row, ["col"] = col, ["ref"] = Sheet.Ref(row, col), ["object"] = obj });
     }
 
     [UnmanagedCallersOnly(EntryPoint = "xhwp_sheet_cell_rect")]

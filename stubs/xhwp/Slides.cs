@@ -50,6 +50,12 @@ sealed class Slides
 
     void AddSlide(int at) => Deck.Insert(Math.Clamp(at, 0, Deck.Count), NewSlide());
 
+    /// <summary>Section starts follow the slides: those from a slide on move by the count added (or removed).</summary>
+    void MoveSections(int from, int by)
+    {
+        foreach (var s in Sections) if (N.Num(s!["start"]) >= from) s["start"] = N.Num(s["start"]) + by;
+    }
+
     JsonArray ShapesOf(JsonObject slide) => slide["shapes"]!.AsArray();
 
     int Add(JsonObject slide, string kind, JsonObject shape)
@@ -110,8 +116,14 @@ sealed class Slides
         var shape = ShapeAt(r);
         switch (op)
         {
-            case "add_slide": AddSlide((int)(r["at"] is null ? Deck.Count : N.Num(r["at"]))); return Ok(new JsonObject { ["count"] = Deck.Count });
-            case "delete_slide" when slide != null && Deck.Count > 1: Deck.Remove(slide); return Ok();
+            case "add_slide":
+            {
+                int at = Math.Clamp((int)(r["at"] is null ? Deck.Count : N.Num(r["at"])), 0, Deck.Count);
+                AddSlide(at);
+                MoveSections(at, 1);
+                return Ok(new JsonObject { ["count"] = Deck.Count });
+            }
+            case "delete_slide" when slide != null && Deck.Count > 1: MoveSections(Deck.IndexOf(slide) + 1, -1); Deck.Remove(slide); return Ok();
             case "delete_shapes" when slide != null:
             {
                 var idx = Bytes(r["idxs"] ?? r["indices"]).Select(x => (int)N.Num(x)).Distinct().OrderDescending().ToList();
@@ -223,8 +235,9 @@ sealed class Slides
         return w.ToArray();
     }
 
+    /// <summary>The text of a slide's shapes that are not hidden, a line at a time.</summary>
     public IEnumerable<string> Text(int slide) =>
-        ShapesOf(Deck[slide]!.AsObject()).OfType<JsonObject>().SelectMany(s => ((string?)s["text"] ?? "").Split('\n')).Where(t => t.Length > 0);
+        ShapesOf(Deck[slide]!.AsObject()).OfType<JsonObject>().Where(s => (bool?)s["hidden"] != true).SelectMany(s => ((string?)s["text"] ?? "").Split('\n')).Where(t => t.Length > 0);
 }
 
 static unsafe class SlidesExports

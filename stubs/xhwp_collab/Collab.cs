@@ -114,10 +114,16 @@ sealed class Session(ulong client) : Peer(client)
     }
 }
 
-/// <summary>A channel carries chat messages and threads.</summary>
+/// <summary>A channel carries chat messages and threads. Chat messages stand in one order on every
+/// peer: by their Lamport time, then their sender.</summary>
 sealed class Channel(ulong client) : Peer(client)
 {
-    public readonly JsonArray Chat = [], Threads = [];
+    public readonly SortedList<(long Time, ulong From), JsonNode?> Chat = [];
+    public readonly JsonArray Threads = [];
+    long _clock;
+
+    /// <summary>Adds a message of this peer's at the next time, and answers that time.</summary>
+    public long AddChat(JsonNode msg) { Chat[(++_clock, Client)] = msg.DeepClone(); return _clock; }
 
     public void PutThread(JsonNode thread)
     {
@@ -130,7 +136,11 @@ sealed class Channel(ulong client) : Peer(client)
     {
         switch ((string?)f["kind"])
         {
-            case "chat": Chat.Add(f["msg"]?.DeepClone()); return true;
+            case "chat":
+                long time = (long?)f["time"] ?? 0;
+                _clock = Math.Max(_clock, time);
+                Chat[(time, (ulong?)f["from"] ?? 0)] = f["msg"]?.DeepClone();
+                return true;
             case "thread" when f["thread"] is JsonObject t: PutThread(t); return true;
         }
         return false;

@@ -152,11 +152,11 @@ static unsafe class Exports
     static void ChatPush(nint c, sbyte* msg)
     {
         if (N.J(msg) is not { } m) return;
-        C(c).Chat.Add(m.DeepClone());
-        C(c).Send("chat", new() { ["msg"] = m });
+        C(c).Send("chat", new() { ["msg"] = m, ["time"] = C(c).AddChat(m) });
     }
 
-    [UnmanagedCallersOnly(EntryPoint = "xc_channel_chat_list")] static sbyte* ChatList(nint c) => N.Str(C(c).Chat.ToJsonString());
+    [UnmanagedCallersOnly(EntryPoint = "xc_channel_chat_list")]
+    static sbyte* ChatList(nint c) => N.Str(new JsonArray(C(c).Chat.Values.Select(m => m?.DeepClone()).ToArray()).ToJsonString());
 
     [UnmanagedCallersOnly(EntryPoint = "xc_channel_thread_put")]
     static int ThreadPut(nint c, sbyte* thread)
