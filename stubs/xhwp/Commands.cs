@@ -88,9 +88,10 @@ sealed partial class Editor
             }
             case "WordMergePreview":
             {
-                var records = Source(p)["Records"] as JsonArray ?? [];
+                var source = Source(p);
+                var records = source["Records"] as JsonArray ?? [];
                 int record = (int)N.Num(p["Record"]);
-                var columns = Columns(_mergeSource);
+                var columns = Columns(source);
                 int n = UpdateFields(f => MergeName(f.Instruction) is { } name
                     ? record > 0 && record <= records.Count ? Value(columns, records[record - 1], name) : $"«{name}»"
                     : null);

@@ -122,9 +122,12 @@ sealed partial class Editor
     {
         if (ReadOnly) return ReadOnlyAnswer;
         var (a, c) = (N.Pos(ctx?["anchor"] ?? ctx?["caret"]), N.Pos(ctx?["caret"]));
-        var end = Mutate("type", Before(a, c) ? a : c, () => TypedReplace(a, c, text) is { } typed ? Corrected(typed, text) : (XhwpPos?)null);
-        return end is { } e ? Result(true, true, e) : Result(false, false, message: "선택 범위가 한 목록 안에 있지 않습니다.");
+        return Typed(Mutate("type", Before(a, c) ? a : c, () => TypedReplace(a, c, text) is { } typed ? Corrected(typed, text) : (XhwpPos?)null));
     }
+
+    /// <summary>The answer to typing or deleting: where it ends, or null when the two ends lie in different lists.</summary>
+    static JsonObject Typed(XhwpPos? end) =>
+        end is { } e ? Result(true, true, e) : Result(false, false, message: "선택 범위가 한 목록 안에 있지 않습니다.");
 
     public JsonObject Delete(JsonNode? ctx, bool forward)
     {
@@ -147,8 +150,7 @@ sealed partial class Editor
             }
         }
         var start = Before(a, c) ? a : c;
-        var end = Mutate("delete", start, () => TypedReplace(a, c, ""));
-        return end is { } e ? Result(true, true, e) : Result(false, false, message: "선택 범위가 한 목록 안에 있지 않습니다.");
+        return Typed(Mutate("delete", start, () => TypedReplace(a, c, "")));
     }
 
     /// <summary>Quick-correct: a space or line end typed right after a word that is a key of the table

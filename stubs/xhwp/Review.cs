@@ -55,14 +55,21 @@ sealed partial class Editor
         return p;
     }
 
+    /// <summary>Changes the memos (their paragraphs, or which there are) and keys each remaining memo's
+    /// body anew: a memo body's key is its memo's paragraph and place among that paragraph's memos.</summary>
+    void Rekey(Action change)
+    {
+        var lists = Memos.ToDictionary(m => m, MemoList);
+        foreach (var m in Memos) Doc.Subs.Remove((m.Para, MemoCtrl(m), Doc.MemoCell));
+        change();
+        foreach (var m in Memos) Doc.Subs[(m.Para, MemoCtrl(m), Doc.MemoCell)] = lists[m];
+    }
+
     /// <summary>Memos (with their bodies' keys), bookmarks and tracked changes follow an edit of the body.</summary>
     partial void Moving(XhwpPos a, XhwpPos b, XhwpPos end)
     {
         var anchors = Memos.Select(m => Follow(Start(m), a, b, end).para).ToList();
-        var lists = Memos.Select(MemoList).ToList();
-        foreach (var m in Memos) Doc.Subs.Remove((m.Para, MemoCtrl(m), Doc.MemoCell));
-        for (int i = 0; i < Memos.Count; i++) (Memos[i].Para, Memos[i].Start) = (anchors[i], Follow(Memos[i].Start, a, b, end));
-        for (int i = 0; i < Memos.Count; i++) Doc.Subs[(Memos[i].Para, MemoCtrl(Memos[i]), Doc.MemoCell)] = lists[i];
+        Rekey(() => { for (int i = 0; i < Memos.Count; i++) (Memos[i].Para, Memos[i].Start) = (anchors[i], Follow(Memos[i].Start, a, b, end)); });
         for (int i = 0; i < Bookmarks.Count; i++) Bookmarks[i] = (Bookmarks[i].Name, Follow(Bookmarks[i].At, a, b, end));
         foreach (var c in Changes) (c["pos"], c["end"]) = (N.Json(Follow(N.Pos(c["pos"]), a, b, end)), N.Json(Follow(N.Pos(c["end"]), a, b, end)));
     }
@@ -167,11 +174,7 @@ sealed partial class Editor
         var at = Start(memo);
         Mutate("memo", at, () =>
         {
-            var mine = Memos.Where(m => m.Para == memo.Para).ToList();
-            var lists = mine.Select(m => MemoList(m)).ToList();
-            foreach (var (m, i) in mine.Select((m, i) => (m, i))) Doc.Subs.Remove((m.Para, (ushort)i, Doc.MemoCell));
-            Memos.Remove(memo);
-            foreach (var (m, i) in mine.Where(m => m != memo).Select((m, i) => (m, i))) Doc.Subs[(m.Para, (ushort)i, Doc.MemoCell)] = lists[mine.IndexOf(m)];
+            Rekey(() => Memos.Remove(memo));
             var end = at; end.off++;
             if (Doc.Text(at) is { } t && at.off < t.Length && t[(int)at.off] == '\uFFFC') Replace(at, end, "");
             return 0;
