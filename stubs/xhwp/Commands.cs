@@ -19,7 +19,7 @@ namespace XHwpStub;
 sealed partial class Editor
 {
     /// <summary>A field: where its result stands in the body, and its instruction.</summary>
-    public sealed class Field { public uint Para, Off, Len; public required string Instruction; }
+    public sealed class Field { public uint Para, Off, Len; public required string Instruction; public Field Copy() => (Field)MemberwiseClone(); }
     public readonly List<Field> Fields = [];
     public readonly JsonObject Settings = new() { ["auto"] = false, ["design"] = "soft" };
     JsonObject _mergeSource = [];
@@ -160,10 +160,9 @@ sealed partial class Editor
         {
             foreach (var (f, r) in fresh.OrderByDescending(x => (x.f.Para, x.f.Off)))
             {
-                Replace(Pos(f.Para, f.Off), Pos(f.Para, f.Off + f.Len), r!);
-                int delta = r!.Length - (int)f.Len;
-                foreach (var g in Fields.Where(g => g.Para == f.Para && g.Off > f.Off)) g.Off = (uint)(g.Off + delta);
-                f.Len = (uint)r.Length;
+                var (para, off) = (f.Para, f.Off);
+                Replace(Pos(para, off), Pos(para, off + f.Len), r!);
+                (f.Para, f.Off, f.Len) = (para, off, (uint)r!.Length);
             }
             return 0;
         });

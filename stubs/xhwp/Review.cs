@@ -32,23 +32,26 @@ sealed partial class Editor
     bool _collab, _applying;
     readonly JsonArray _ops = [];
 
-    /// <summary>The review state that undo and redo restore with the text.</summary>
-    public sealed record ReviewState(List<Memo> Memos, List<(string Name, XhwpPos At)> Bookmarks, List<JsonObject> Changes);
+    /// <summary>The review state (and the fields' places) that undo and redo restore with the text.</summary>
+    public sealed record ReviewState(List<Memo> Memos, List<(string Name, XhwpPos At)> Bookmarks, List<JsonObject> Changes, List<Field> Fields);
 
-    ReviewState Kept() => new([.. Memos.Select(m => m.Copy())], [.. Bookmarks], [.. Changes.Select(c => (JsonObject)c.DeepClone())]);
+    ReviewState Kept() => new([.. Memos.Select(m => m.Copy())], [.. Bookmarks], [.. Changes.Select(c => (JsonObject)c.DeepClone())], [.. Fields.Select(f => f.Copy())]);
 
     void Restore(ReviewState r)
     {
         Memos.Clear(); Memos.AddRange(r.Memos);
         Bookmarks.Clear(); Bookmarks.AddRange(r.Bookmarks);
         Changes.Clear(); Changes.AddRange(r.Changes);
+        Fields.Clear(); Fields.AddRange(r.Fields);
     }
 
     /// <summary>Where a body position stands once [a, b) has become text that ends at end: before the
-    /// edit it stays, inside the removed text it goes to a, after it it moves with the text's end.</summary>
-    static XhwpPos Follow(XhwpPos p, XhwpPos a, XhwpPos b, XhwpPos end)
+    /// edit it stays, inside the removed text it goes to a, after it it moves with the text's end.
+    /// A position that stands <paramref name="after"/> its place (a memo's anchor and start, a field's
+    /// start) also moves past text inserted right at it.</summary>
+    static XhwpPos Follow(XhwpPos p, XhwpPos a, XhwpPos b, XhwpPos end, bool after = false)
     {
-        if (p.depth != 0 || !Before(a, p)) return p;
+        if (p.depth != 0 || Before(p, a) || !Before(a, p) && !(after && !Before(a, b))) return p;
         if (Before(p, b)) return a;
         if (p.para == b.para) p.off = p.off - b.off + end.off;
         p.para = p.para - b.para + end.para;
@@ -65,13 +68,18 @@ sealed partial class Editor
         foreach (var m in Memos) Doc.Subs[(m.Para, MemoCtrl(m), Doc.MemoCell)] = lists[m];
     }
 
-    /// <summary>Memos (with their bodies' keys), bookmarks and tracked changes follow an edit of the body.</summary>
+    /// <summary>Memos (with their bodies' keys), bookmarks, tracked changes and fields follow an edit of the body.</summary>
     partial void Moving(XhwpPos a, XhwpPos b, XhwpPos end)
     {
-        var anchors = Memos.Select(m => Follow(Start(m), a, b, end).para).ToList();
-        Rekey(() => { for (int i = 0; i < Memos.Count; i++) (Memos[i].Para, Memos[i].Start) = (anchors[i], Follow(Memos[i].Start, a, b, end)); });
+        var anchors = Memos.Select(m => Follow(Start(m), a, b, end, true).para).ToList();
+        Rekey(() => { for (int i = 0; i < Memos.Count; i++) (Memos[i].Para, Memos[i].Start) = (anchors[i], Follow(Memos[i].Start, a, b, end, true)); });
         for (int i = 0; i < Bookmarks.Count; i++) Bookmarks[i] = (Bookmarks[i].Name, Follow(Bookmarks[i].At, a, b, end));
         foreach (var c in Changes) (c["pos"], c["end"]) = (N.Json(Follow(N.Pos(c["pos"]), a, b, end)), N.Json(Follow(N.Pos(c["end"]), a, b, end)));
+        foreach (var f in Fields)
+        {
+            var (s, e) = (Follow(Pos(f.Para, f.Off), a, b, end, true), Follow(Pos(f.Para, f.Off + f.Len), a, b, end));
+            (f.Para, f.Off, f.Len) = (s.para, s.off, s.para == e.para && Before(s, e) ? e.off - s.off : 0);
+        }
     }
 
     static string Now(JsonObject p) => (string?)p["DateTime"] ?? DateTime.Now.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture);

@@ -56,9 +56,10 @@ public class CommandTests
         Assert.True(ed.Command("WordFieldInsert", EngineTests.At(0, 6), """{"Instruction":"MERGEFIELD 이름"}""").Ok);
         var source = CoreWordMerge.FromCsv("이름,주소\n김,서울\n이,부산\n"u8);
         Assert.Equal("병합 오류가 없습니다.", CoreWordReports.Feedback("WordMergeCheck", ed.Command("WordMergeCheck", EngineTests.At(0, 0), source.ToJsonString())));
+        ed.Type(EngineTests.At(0, 0), "안내\n");
         var preview = ed.Command("WordMergePreview", EngineTests.At(0, 0), new JsonObject { ["Columns"] = source["Columns"]!.DeepClone(), ["Records"] = source["Records"]!.DeepClone(), ["Record"] = 2 }.ToJsonString());
         Assert.Equal("레코드 2/2 미리 보기", CoreWordReports.Feedback("WordMergePreview", preview));
-        Assert.Equal("받는 분: 이", ed.ParagraphText(Pos.Body(0, 0)));
+        Assert.Equal("받는 분: 이", ed.ParagraphText(Pos.Body(1, 0)));
         var body = CoreWordMerge.Recipients(source, [true, false], "");
         Assert.Equal("레코드 1개를 병합했습니다.", CoreWordReports.Feedback("WordMergeFinish", ed.Command("WordMergeFinish", EngineTests.At(0, 0), body.ToJsonString())));
         var missing = ed.Command("WordMergeCheck", EngineTests.At(0, 0), """{"Columns":["주소"],"Records":[]}""");

@@ -14,10 +14,12 @@ public class ReviewTests
         using var ed = CoreEditor.Open(EngineTests.Text("첫 문단입니다", "둘째"), fonts);
         Assert.True(ed.Command("WordNewComment", new InputCtx(Pos.Body(0, 2), Pos.Body(0, 4)), """{"Text":"확인","Author":"김"}""").Ok);
         Assert.True(ed.Command("WordNewComment", EngineTests.At(1, 2), """{"Text":"둘째 메모"}""").Ok);
+        ed.Type(EngineTests.At(0, 2), "머리\n");
 
         var memos = ed.Memos();
         Assert.Equal(2, memos.Count);
-        Assert.Equal(("김", 2L, 4L), ((string)memos[0]!["author"]!, Pos.Num(memos[0]!["a"]!["off"]), Pos.Num(memos[0]!["b"]!["off"])));
+        Assert.Equal(("김", 1L, 0L, 2L), ((string)memos[0]!["author"]!, Pos.Num(memos[0]!["a"]!["para"]), Pos.Num(memos[0]!["a"]!["off"]), Pos.Num(memos[0]!["b"]!["off"])));
+        Assert.Equal("확인", ed.ParagraphText(ed.MemoText(memos[0], ed.PagePaper(0)!.Value.Width)!.Value.At));
         var (rect, at) = ed.MemoText(memos[1], ed.PagePaper(0)!.Value.Width)!.Value;
         Assert.Equal("둘째 메모", ed.ParagraphText(at));
         Assert.True(rect.X > 59528);
@@ -25,7 +27,7 @@ public class ReviewTests
 
         Assert.True(ed.DeleteMemo((ulong)(long)memos[0]!["id"]!));
         Assert.Equal(1u, ed.MemoCount);
-        Assert.Equal("첫 문단입니다", ed.ParagraphText(Pos.Body(0, 0)));
+        Assert.Equal("문단입니다", ed.ParagraphText(Pos.Body(1, 0)));
     }
 
     [Fact]
