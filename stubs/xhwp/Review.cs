@@ -51,7 +51,8 @@ sealed partial class Editor
     /// start) also moves past text inserted right at it.</summary>
     static XhwpPos Follow(XhwpPos p, XhwpPos a, XhwpPos b, XhwpPos end, bool after = false)
     {
-        if (p.depth != 0 || Before(p, a) || !Before(a, p) && !(after && !Before(a, b))) return p;
+        bool inserted = after && !Before(a, b);
+        if (p.depth != 0 || (inserted ? Before(p, a) : !Before(a, p))) return p;
         if (Before(p, b)) return a;
         if (p.para == b.para) p.off = p.off - b.off + end.off;
         p.para = p.para - b.para + end.para;
