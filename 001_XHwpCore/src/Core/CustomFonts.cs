@@ -143,12 +143,13 @@ public static class CustomFonts
             }
             var text = sb.ToString();
             // 세트가 같으면 쓰지 않는다 — 쓰면 앱의 변화 감지가 불필요한 재생성으로 뛴다.
-            if (Kept() != text)
+            var kept = Kept();
+            if (kept != text)
             {
                 await File.WriteAllTextAsync(MapPath + ".tmp", text);
                 File.Move(MapPath + ".tmp", MapPath, true);
-                // 행만 늘어난 경우(서버가 새 이름을 보냈는데 파일은 이미 설치돼 있었던 경우)도 세트 변경이다
-                if (added == 0 && text.Length > 0) added = -1;
+                // 행만 늘어난 경우(서버가 새 이름을 보냈는데 파일은 이미 설치돼 있었던 경우)도, 행이 모두 빠진 경우도 세트 변경이다
+                if (added == 0 && (text.Length > 0 || !string.IsNullOrEmpty(kept))) added = -1;
             }
             return added == -1 ? 1 : added;
         }

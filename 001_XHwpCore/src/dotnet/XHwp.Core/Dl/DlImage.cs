@@ -14,7 +14,7 @@ public readonly record struct DlImageEffect(
     sbyte Brightness, sbyte Contrast,
     byte Kind, short Sat = 0, uint Tint = 0)
 {
-    public bool IsIdentity => Brightness == 0 && Contrast == 0 && Kind is 0 or > 5 && Sat == 0;
+    public bool IsIdentity => Brightness == 0 && Contrast == 0 && (Kind & ~0x40) is 0 or > 5 && Sat == 0;
 
     /// <summary>한 화소의 인지 밝기.</summary>
     private static int Luma(int r, int g, int b) => (r * 299 + g * 587 + b * 114) / 1000;
