@@ -317,16 +317,13 @@ static unsafe class Gdi
         return 1;
     }
 
-    [UnmanagedCallersOnly(EntryPoint = "StretchDIBits")]
-    static int StretchDIBits(nint h, int x, int y, int w, int hgt, int sx, int sy, int sw, int sh, void* bits, int* bi, uint usage, uint rop)
+    /// <summary>Draws the source DC's DIB over the destination by its premultiplied alpha (AC_SRC_ALPHA);
+    /// the blend's constant alpha is taken as opaque, the only one the library passes.</summary>
+    [UnmanagedCallersOnly(EntryPoint = "GdiAlphaBlend")]
+    static int GdiAlphaBlend(nint h, int x, int y, int w, int hgt, nint src, int sx, int sy, int sw, int sh, uint blend)
     {
-        if (D(h) is not { Graphics: not 0 } dc || ((ushort*)bi)[7] != 32) return 0;
-        nint image;
-        int bw = bi[1], bh = Math.Abs(bi[2]);
-        if (GdipCreateBitmapFromScan0(bw, bh, bw * 4, PARGB, (byte*)bits, &image) != 0) return 0;
-        GdipDrawImageRectRectI(dc.Graphics, image, x, y, w, hgt, sx, sy, sw, sh, UnitPixel, 0, 0, 0);
-        GdipDisposeImage(image);
-        return sh;
+        if (D(h) is not { Graphics: not 0 } dc || D(src) is not { } s || Get<Dib>(s.Bitmap) is not { } dib) return 0;
+        return GdipDrawImageRectRectI(dc.Graphics, dib.Bitmap, x, y, w, hgt, sx, sy, sw, sh, UnitPixel, 0, 0, 0) == 0 ? 1 : 0;
     }
 
     // ---- printer DCs ----

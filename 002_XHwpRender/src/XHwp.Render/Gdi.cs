@@ -46,9 +46,13 @@ public static unsafe class Gdi
     [StructLayout(LayoutKind.Sequential)]
     public struct POINT(int x, int y) { public int x = x, y = y; }
 
+    [StructLayout(LayoutKind.Sequential)]
+    public struct BLENDFUNCTION { public byte BlendOp, BlendFlags, SourceConstantAlpha, AlphaFormat; }
+
     public const byte PT_CLOSEFIGURE = 1, PT_LINETO = 2, PT_BEZIERTO = 4, PT_MOVETO = 6;
     public const int ALTERNATE = 1, WINDING = 2, TRANSPARENT = 1, PS_SOLID = 0, PS_DASH = 1, PS_DOT = 2;
-    public const uint TA_BASELINE = 24, DIB_RGB_COLORS = 0, SRCCOPY = 0x00CC0020;
+    public const uint TA_BASELINE = 24;
+    public const byte AC_SRC_OVER = 0, AC_SRC_ALPHA = 1;
 
     [DllImport("gdi32.dll")] public static extern nint CreateCompatibleDC(nint dc);
     [DllImport("gdi32.dll")] public static extern nint CreateDIBSection(nint dc, BITMAPINFOHEADER* bi, uint usage, void** bits, nint section, uint offset);
@@ -77,5 +81,5 @@ public static unsafe class Gdi
     [DllImport("gdi32.dll")] public static extern int SetBkMode(nint dc, int mode);
     [DllImport("gdi32.dll")] public static extern uint SetTextAlign(nint dc, uint align);
     [DllImport("gdi32.dll", CharSet = CharSet.Unicode)] public static extern bool ExtTextOutW(nint dc, int x, int y, uint options, RECT* rect, string text, uint count, int* dx);
-    [DllImport("gdi32.dll")] public static extern int StretchDIBits(nint dc, int x, int y, int w, int h, int sx, int sy, int sw, int sh, void* bits, BITMAPINFOHEADER* bi, uint usage, uint rop);
+    [DllImport("gdi32.dll")] public static extern bool GdiAlphaBlend(nint dc, int x, int y, int w, int h, nint src, int sx, int sy, int sw, int sh, BLENDFUNCTION blend);
 }

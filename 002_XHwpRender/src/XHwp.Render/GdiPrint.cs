@@ -204,15 +204,16 @@ public static class GdiPrint
             double uToPx = dpiX / 7200.0;
             double fit = perSheet == 1 ? 1 : Math.Min(cellW / (w * uToPx), cellH / (h * (dpiY / 7200.0)));
             double scale = uToPx * fit * (perSheet == 1 ? job.ScaleX : 1);
+            double scaleY = dpiY / 7200.0 * fit * (perSheet == 1 ? job.ScaleY : 1);
             int col = k % cols, row = k / cols;
             double ox = col * cellW + (cellW - w * scale) / 2.0 - offX;
-            double oy = row * cellH + (cellH - h * scale) / 2.0 - offY;
+            double oy = row * cellH + (cellH - h * scaleY) / 2.0 - offY;
             if (perSheet == 1) { ox = -offX; oy = -offY; }
             if (job.Mark is { Behind: true } m) // 본문보다 먼저
-                Mark(dc, m, ox, oy, w * scale, h * scale, dpiY);
-            renderer.Paint(dc, dl, page, scale, ox, oy);
+                Mark(dc, m, ox, oy, w * scale, h * scaleY, dpiY);
+            renderer.Paint(dc, dl, page, scale, ox, oy, scaleY);
             if (job.Mark is { Behind: false } f)
-                Mark(dc, f, ox, oy, w * scale, h * scale, dpiY);
+                Mark(dc, f, ox, oy, w * scale, h * scaleY, dpiY);
         }
     }
 

@@ -43,6 +43,7 @@ public sealed class PageBitmap : IDisposable
         _bmp = Gdi.CreateDIBSection(Dc, &bi, 0, &bits, 0, 0);
         if (_bmp == 0)
         {
+            Gdi.DeleteDC(Dc);
             throw new OutOfMemoryException($"DIB {Width}x{Height}");
         }
         Bits = (byte*)bits;
@@ -55,7 +56,8 @@ public sealed class PageBitmap : IDisposable
     public unsafe void Clear(Color c)
     {
         Gdi.GdiFlush();
-        uint argb = (uint)c.B | ((uint)c.G << 8) | ((uint)c.R << 16) | ((uint)c.A << 24);
+        uint P(byte v) => (uint)((v * c.A + 127) / 255); // the buffer is premultiplied
+        uint argb = P(c.B) | (P(c.G) << 8) | (P(c.R) << 16) | ((uint)c.A << 24);
         new Span<uint>(Bits, Width * Height).Fill(argb);
     }
 

@@ -7,15 +7,16 @@ namespace XHwp.Render;
 
 /// <summary>
 /// Paints one page of a <see cref="DisplayList"/> into a GDI device context: HWPUNIT × scale + offset
-/// gives device pixels. Glyphs are filled from their Office outline where the face has one, else
-/// drawn as text with the face's HFONT.
+/// gives device pixels (vertically × scaleY, where given). Glyphs are filled from their Office outline
+/// where the face has one, else drawn as text with the face's HFONT.
 /// </summary>
 public sealed unsafe class PageRenderer(GdiFonts fonts, ImageCache images)
 {
-    public void Paint(nint dc, DisplayList dl, int page, double scale, double ox, double oy)
+    public void Paint(nint dc, DisplayList dl, int page, double scale, double ox, double oy, double? scaleY = null)
     {
+        double sy = scaleY ?? scale;
         int X(double v) => (int)Math.Round(ox + v * scale);
-        int Y(double v) => (int)Math.Round(oy + v * scale);
+        int Y(double v) => (int)Math.Round(oy + v * sy);
         int saved = SaveDC(dc);
         foreach (var item in dl.Pages[page].Items)
             switch (item)
@@ -35,7 +36,7 @@ public sealed unsafe class PageRenderer(GdiFonts fonts, ImageCache images)
                     break;
                 }
                 case DlPath p: PaintPath(dc, p, X, Y, scale); break;
-                case DlGlyphs g: PaintGlyphs(dc, dl, g, scale, ox, oy); break;
+                case DlGlyphs g: PaintGlyphs(dc, dl, g, scale, sy, ox, oy); break;
                 case DlImage i: PaintImage(dc, i, X, Y); break;
                 case DlClipPush c: SaveDC(dc); IntersectClipRect(dc, X(c.X), Y(c.Y), X(c.X + c.W), Y(c.Y + c.H)); break;
                 case DlClipPop: RestoreDC(dc, -1); break;
@@ -94,10 +95,10 @@ public sealed unsafe class PageRenderer(GdiFonts fonts, ImageCache images)
         DeleteObject(pen);
     }
 
-    void PaintGlyphs(nint dc, DisplayList dl, DlGlyphs g, double scale, double ox, double oy)
+    void PaintGlyphs(nint dc, DisplayList dl, DlGlyphs g, double scale, double sy, double ox, double oy)
     {
         var font = g.Font < dl.Fonts.Count ? dl.Fonts[(int)g.Font] : new DlFont(0, "", "");
-        float px = (float)(g.Size * scale);
+        float px = (float)(g.Size * sy);
         if (fonts.Office.Map(font.Face, px) is { } map)
         {
             var pts = new List<POINT>();
@@ -105,7 +106,7 @@ public sealed unsafe class PageRenderer(GdiFonts fonts, ImageCache images)
             foreach (var gl in g.Glyphs)
             {
                 if (fonts.Office.Get(font.Face, gl.Id, px, map) is not { } outline) { pts.Clear(); break; }
-                double gx = ox + gl.X * scale, gy = oy + (gl.Y + g.BoxDy) * scale, k = px / outline.Upem;
+                double gx = ox + gl.X * scale, gy = oy + (gl.Y + g.BoxDy) * sy, k = g.Size * scale / outline.Upem;
                 for (int i = 0; i < outline.Points.Length; i++)
                 {
                     var pt = outline.Points[i];
@@ -122,7 +123,7 @@ public sealed unsafe class PageRenderer(GdiFonts fonts, ImageCache images)
         SetTextAlign(dc, TA_BASELINE);
         foreach (var gl in g.Glyphs)
             if (gl.Ch != 0)
-                ExtTextOutW(dc, (int)Math.Round(ox + gl.X * scale), (int)Math.Round(oy + (gl.Y + g.BoxDy) * scale), 0, null,
+                ExtTextOutW(dc, (int)Math.Round(ox + gl.X * scale), (int)Math.Round(oy + (gl.Y + g.BoxDy) * sy), 0, null,
                     char.ConvertFromUtf32((int)gl.Ch), (uint)char.ConvertFromUtf32((int)gl.Ch).Length, null);
         SelectObject(dc, old);
     }
@@ -130,16 +131,12 @@ public sealed unsafe class PageRenderer(GdiFonts fonts, ImageCache images)
     void PaintImage(nint dc, DlImage i, Func<double, int> X, Func<double, int> Y)
     {
         if (images.Get(i.BinId, i.Effect) is not { } img) return;
-        using var bmp = new Bitmap(img.Width, img.Height, PixelFormat.Format32bppPArgb);
+        // premultiplied pixels in a memory DC, blended by their alpha so that transparent parts keep the page
+        using var src = new PageBitmap(img.Width, img.Height);
+        using (var bmp = new Bitmap(src.Width, src.Height, src.Stride, PixelFormat.Format32bppPArgb, (nint)src.Bits))
         using (var g = Graphics.FromImage(bmp)) g.DrawImage(img, 0, 0, img.Width, img.Height);
-        var data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadOnly, PixelFormat.Format32bppPArgb);
-        try
-        {
-            var bi = new BITMAPINFOHEADER { biSize = (uint)sizeof(BITMAPINFOHEADER), biWidth = bmp.Width, biHeight = -bmp.Height, biPlanes = 1, biBitCount = 32 };
-            int x0 = X(i.X), y0 = Y(i.Y);
-            StretchDIBits(dc, x0, y0, X(i.X + i.W) - x0, Y(i.Y + i.H) - y0, 0, 0, bmp.Width, bmp.Height,
-                (void*)data.Scan0, &bi, DIB_RGB_COLORS, SRCCOPY);
-        }
-        finally { bmp.UnlockBits(data); }
+        int x0 = X(i.X), y0 = Y(i.Y);
+        GdiAlphaBlend(dc, x0, y0, X(i.X + i.W) - x0, Y(i.Y + i.H) - y0, src.Dc, 0, 0, src.Width, src.Height,
+            new BLENDFUNCTION { BlendOp = AC_SRC_OVER, SourceConstantAlpha = 255, AlphaFormat = AC_SRC_ALPHA });
     }
 }
