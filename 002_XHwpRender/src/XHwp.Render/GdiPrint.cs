@@ -201,10 +201,10 @@ public static class GdiPrint
         {
             int page = group[k];
             var (w, h) = paperHu(page);
-            double uToPx = dpiX / 7200.0;
-            double fit = perSheet == 1 ? 1 : Math.Min(cellW / (w * uToPx), cellH / (h * (dpiY / 7200.0)));
+            double uToPx = dpiX / 7200.0, vToPx = dpiY / 7200.0;
+            double fit = perSheet == 1 ? 1 : Math.Min(cellW / (w * uToPx), cellH / (h * vToPx));
             double scale = uToPx * fit * (perSheet == 1 ? job.ScaleX : 1);
-            double scaleY = dpiY / 7200.0 * fit * (perSheet == 1 ? job.ScaleY : 1);
+            double scaleY = vToPx * fit * (perSheet == 1 ? job.ScaleY : 1);
             int col = k % cols, row = k / cols;
             double ox = col * cellW + (cellW - w * scale) / 2.0 - offX;
             double oy = row * cellH + (cellH - h * scaleY) / 2.0 - offY;
