@@ -11,7 +11,7 @@ namespace XHwp.Core;
 /// <summary>문서 세션.</summary>
 public sealed unsafe partial class CoreEditor: SafeHandle
 {
-    public const uint CmdImplemented = 0x1, CmdEnabled = 0x2, CmdChecked = 0x4, CmdDialog = 0x8;
+    public const uint CmdImplemented = Xhwp.XHWP_CMD_IMPLEMENTED, CmdEnabled = Xhwp.XHWP_CMD_ENABLED, CmdChecked = Xhwp.XHWP_CMD_CHECKED, CmdDialog = Xhwp.XHWP_CMD_DIALOG;
     public const ushort MemoCell = 65_534;
     readonly CoreFonts _fonts;
     CoreAgent? _agent;
@@ -422,7 +422,7 @@ public sealed unsafe partial class CoreEditor: SafeHandle
     static XhwpCmdCtx CmdCtx(InputCtx c)
     {
         var x = new XhwpCmdCtx { anchor = c.Anchor, caret = c.Caret,
-            upstream = c.Upstream ? (byte)1 : (byte)0, goal_x = c.GoalX ?? int.MinValue };
+            upstream = c.Upstream ? (byte)1 : (byte)0, goal_x = c.GoalX ?? Pos.NoGoal };
         if (c.Cells is JsonObject t && Pos.FromJson(t["table"]) is { } tp)
         {
             x.has_cells = 1; x.cell_table = tp;
@@ -521,7 +521,7 @@ public sealed unsafe partial class CoreEditor: SafeHandle
             p.depth = a.depth + 1;
             p.para = 0;
             p.off = 0;
-            if (CaretRect(new XhwpCaret { pos = p, goal_x = int.MinValue }) is { } r && r.X > paperW)
+            if (CaretRect(new XhwpCaret { pos = p, goal_x = Pos.NoGoal }) is { } r && r.X > paperW)
                 return (r, p);
         }
         return null;

@@ -323,8 +323,7 @@ public sealed unsafe class CoreLayout : SafeHandle
         if (p == null) return Array.Empty<byte>();
         try
         {
-            ReadOnlySpan<byte> src = new ReadOnlySpan<byte>(p, (int)len);
-            return src.ToArray();
+            return new ReadOnlySpan<byte>(p, (int)len).ToArray();
         }
         finally
         {

@@ -344,7 +344,7 @@ public sealed unsafe partial class CoreSheet : SafeHandle
     public byte[] Csv(byte delim, bool bom, bool cp949, bool asOpened = false)
     {
         nuint n;
-        return CoreView.TakeBytes(Xhwp.xhwp_sheet_csv(Ptr, delim, (byte)(bom ? 1u : 0u), (byte)(cp949 ? 1u : 0u), (uint)(asOpened ? 1u : 0u), &n), n);
+        return CoreView.TakeBytes(Xhwp.xhwp_sheet_csv(Ptr, delim, (byte)(bom ? 1u : 0u), (byte)(cp949 ? 1u : 0u), asOpened ? 1u : 0u, &n), n);
     }
 
     public JsonNode Call(JsonObject request)

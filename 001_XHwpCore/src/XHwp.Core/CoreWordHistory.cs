@@ -12,7 +12,7 @@ public static class CoreWordHistory
         XhwpPos? pos = redo ? editor.Redo() : editor.Undo();
         // 세대와 Undo 깊이가 그대로면 적용할 것이 없다.
         if (pos == null && editor.Generation == gen && editor.UndoDepth == depth) return null;
-        var at = pos ?? editor.Move(new XhwpCaret { pos = Pos.Body(0, 0), goal_x = int.MinValue }, Move.DocStart)?.pos ?? Pos.Body(0, 0);
+        var at = pos ?? editor.Move(new XhwpCaret { pos = Pos.Body(0, 0), goal_x = Pos.NoGoal }, Move.DocStart)?.pos ?? Pos.Body(0, 0);
         return new InputCtx(at, at, false);
     }
 }

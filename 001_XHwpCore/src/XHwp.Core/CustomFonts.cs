@@ -132,13 +132,13 @@ public static class CustomFonts
             }
             // 실제로 남아 있는 파일의 글꼴명만 매핑 대상이 된다 — 파일 없는 행이 유령을 부르지 않도록
             // 같은 응답에서 유도한다.
-            var fileNames = want.Where(kv => File.Exists(Path.Combine(Dir, kv.Key)))
+            var installedFamilies = want.Where(kv => File.Exists(Path.Combine(Dir, kv.Key)))
                 .SelectMany(kv => kv.Value.Families).ToHashSet(StringComparer.Ordinal);
             var sb = new StringBuilder();
             foreach (var l in ((string?)man?["mapping"] ?? "").Split('\n'))
             {
                 var f = l.TrimEnd('\r').Split('\t'); // 실린 행은 이 응답의 파일 집합으로 다시 검증한다
-                if (f.Length == 4 && f[0] == "map" && f[2] == "*" && fileNames.Contains(f[3]) && f[1] is { Length: > 0 and <= 64 })
+                if (f.Length == 4 && f[0] == "map" && f[2] == "*" && installedFamilies.Contains(f[3]) && f[1] is { Length: > 0 and <= 64 })
                 if (!f[1].Any(char.IsControl)) sb.Append(string.Join('\t', f)).Append('\n');
             }
             var text = sb.ToString();

@@ -142,7 +142,7 @@ public static class DialogHostData
         _rs.Where(x => x.Total == total).OrderBy(x => x.Radical).ThenBy(x => Cp(x.Char)).Select(x => x.Char).ToList();
 
     /// <summary>글자 모양의 일곱 언어 글꼴 이름을 모두 같은 글꼴로 채운다.</summary>
-    internal static JsonObject hv(JsonObject o, string f)
+    internal static JsonObject FillFaceNames(JsonObject o, string f)
     {
         foreach (var c in new[] { "Hangul", "Latin", "Hanja", "Japanese", "Other", "Symbol", "User" }) o["FaceName" + c] = f;
         return o;
@@ -176,11 +176,11 @@ public static class DialogHostData
         {
             var para = new JsonObject { ["LineSpacing"] = style.Line };
             if (name == "본문" && style.Indent > 0) para["LeftMargin"] = (int)Math.Round(style.Indent * 200);
-            yield return (name, hv(new JsonObject { ["Height"] = (int)Math.Round(style.Body * 100) }, style.BodyFont), para);
+            yield return (name, FillFaceNames(new JsonObject { ["Height"] = (int)Math.Round(style.Body * 100) }, style.BodyFont), para);
         }
         for (int h = 0; h < style.Head.Length; h++)
         {
-            var chr = hv(new JsonObject { ["Height"] = (int)Math.Round(style.Head[h] * 100) }, style.HeadFont);
+            var chr = FillFaceNames(new JsonObject { ["Height"] = (int)Math.Round(style.Head[h] * 100) }, style.HeadFont);
             chr["Bold"] = style.Bold ? 1 : 0;
             if (style.Color is { } color) chr["TextColor"] = DialogBindings.ColorRef(color);
             yield return ($"개요 {h + 1}", chr,
@@ -214,7 +214,7 @@ public static class DialogHostData
                 "hanjaTotal" => int.TryParse(arg, out int total) ? Rows(ByTotal(total)) : new List<(string, JsonNode)>(),
                 "saegim" => Rows(Saegim(arg)),
                 _ => Saegim(arg).Count > 0
-                    ? new List<(string, JsonNode)> { (arg, (JsonNode)JsonValue.Create(arg)) }
+                    ? new List<(string, JsonNode)> { (arg, JsonValue.Create(arg)) }
                     : new List<(string, JsonNode)>(),
             };
             if (kind is "chars" or "radicals" || (_rs.Count > 0 && kind is "hanjaRad" or "hanjaTotal"))

@@ -21,23 +21,23 @@ public readonly record struct DlImageEffect(
 
     public (byte R, byte G, byte B) Apply(byte r, byte g, byte b)
     {
-        int bb = Math.Clamp((int)Brightness, -100, 100) * 255;
+        int lift = Math.Clamp((int)Brightness, -100, 100) * 255;
         int c = 100 + Math.Clamp((int)Contrast, -100, 100);
         bool hancom = (Kind & 0x40) != 0;
         long hb = Math.Clamp((int)Brightness, -100, 100), hc = Math.Clamp((int)Contrast, -100, 100);
         long hs = hc < 0 ? 100 + hc : hc >= 100 ? 1_000_000 : 10000 / (100 - hc);
         int H(byte v) => hc <= -100 ? 1 : (int)Math.Clamp(Math.Floor((hs * (200.0 * v - 25600 + 255 * hb) + 100.0 * (25600 + 255 * hb)) / 20000), 0, 255);
-        int F(byte v) => hancom ? H(v) * 100 : Math.Clamp((v * 100 + bb - 12750) * c / 100 + 12750, 0, 25500);
+        int F(byte v) => hancom ? H(v) * 100 : Math.Clamp((v * 100 + lift - 12750) * c / 100 + 12750, 0, 25500);
 
-        int rr = F(r), gg = F(g), bb2 = F(b);
+        int rr = F(r), gg = F(g), bb = F(b);
         if (Sat != 0)
         {
             int s = 100 + Math.Clamp((int)Sat, -100, 300);
-            int y0 = Luma(rr, gg, bb2);
+            int y0 = Luma(rr, gg, bb);
             int M(int v) => Math.Clamp(y0 + (v - y0) * s / 100, 0, 25500);
-            rr = M(rr); gg = M(gg); bb2 = M(bb2);
+            rr = M(rr); gg = M(gg); bb = M(bb);
         }
-        int l = Luma(rr, gg, bb2);
+        int l = Luma(rr, gg, bb);
         int tr = (int)(Tint & 0xFF), tg = (int)((Tint >> 8) & 0xFF), tb = (int)((Tint >> 16) & 0xFF);
         int k = Kind & ~0x40;
         return k switch
@@ -46,7 +46,7 @@ public readonly record struct DlImageEffect(
             3 => (Out(l * 240 / 255), Out(l * 222 / 255), Out(l * 190 / 255)),
             4 => (Out(l * tr / 255), Out(l * tg / 255), Out(l * tb / 255)),
             5 => (Out(W(tr)), Out(W(tg)), Out(W(tb))),
-            _ => (Out(rr), Out(gg), Out(bb2)),
+            _ => (Out(rr), Out(gg), Out(bb)),
         };
 
         byte Out(int v) => (byte)((v + 50) / 100);
