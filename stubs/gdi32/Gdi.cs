@@ -261,7 +261,7 @@ static unsafe class Gdi
         for (int i = 0; i < count; i++)
         {
             dc.PathPoints.Add(pts[2 * i]); dc.PathPoints.Add(pts[2 * i + 1]);
-            byte t = (byte)((types[i] & 6) switch { 6 => 0, 2 => 1, _ => 3 });
+            byte t = (types[i] & 6) switch { 6 => 0, 2 => 1, _ => 3 };
             dc.PathTypes.Add((byte)(t | ((types[i] & 1) != 0 ? 0x80 : 0)));
         }
         return 1;

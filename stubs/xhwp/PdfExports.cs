@@ -175,7 +175,7 @@ static unsafe class PdfExports
     {
         var bytes = N.Span(data, len).ToArray();
         var k = N.S(kind);
-        (int W, int H)? size = k == "rgba" ? (w > 0 && h > 0 && len == (nuint)(w * h * 4) ? ((int)w, (int)h) : null) : PdfDoc.JpegSize(bytes);
+        (int W, int H)? size = k == "rgba" ? (w > 0 && h > 0 && len == w * h * 4 ? ((int)w, (int)h) : null) : PdfDoc.JpegSize(bytes);
         if (size is not var (iw, ih)) return N.Json(Fail("그림을 읽을 수 없습니다."));
         int to = (int)Math.Min(at, (uint)D(d).Pages.Count);
         D(d).Moved(to, 1);

@@ -150,7 +150,7 @@ sealed partial class Editor
                 return Result(true, false, caret, data: new JsonObject { ["on"] = _tracking != null });
             case "WordReviewingPane":
             {
-                var items = new JsonArray(Changes.Select(c => (JsonNode)c.DeepClone()).ToArray());
+                var items = new JsonArray(Changes.Select(c => c.DeepClone()).ToArray());
                 foreach (var m in Memos)
                 {
                     var end = Start(m);
@@ -334,7 +334,7 @@ static unsafe partial class EditorExports
     }
 
     [UnmanagedCallersOnly(EntryPoint = "xhwp_editor_changes_json")]
-    static sbyte* ChangesJson(XhwpEditor* e) => N.Json(new JsonArray(E(e).Changes.Select(c => (JsonNode)c.DeepClone()).ToArray()));
+    static sbyte* ChangesJson(XhwpEditor* e) => N.Json(new JsonArray(E(e).Changes.Select(c => c.DeepClone()).ToArray()));
 
     [UnmanagedCallersOnly(EntryPoint = "xhwp_editor_bookmarks_json")]
     static sbyte* BookmarksJson(XhwpEditor* e) =>

@@ -186,7 +186,7 @@ sealed unsafe class Sheet
     {
         switch ((string?)r["op"])
         {
-            case "objects": return new JsonArray(Objects.Select(o => (JsonNode)o.DeepClone()).ToArray());
+            case "objects": return new JsonArray(Objects.Select(o => o.DeepClone()).ToArray());
             case "set_object_hidden" when Obj(r["index"]) is { } o: o["hidden"] = (bool?)r["hidden"] ?? true; return Ok();
             case "set_object_name" when Obj(r["index"]) is { } o: o["name"] = (string?)r["name"] ?? ""; return Ok();
             case "group_shapes":

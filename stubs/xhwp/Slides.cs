@@ -155,8 +155,8 @@ sealed class Slides
                     ["index"] = s["index"]!.DeepClone(), ["id"] = s["id"]!.DeepClone(), ["kind"] = s["kind"]!.DeepClone(), ["name"] = s["name"]!.DeepClone(),
                     ["hidden"] = s["hidden"]!.DeepClone(), ["x"] = s["x"]?.DeepClone(), ["y"] = s["y"]?.DeepClone(), ["w"] = s["w"]?.DeepClone(), ["h"] = s["h"]?.DeepClone(),
                 }).ToArray());
-            case "shape_ids" when slide != null: return new JsonArray(ShapesOf(slide).Select(s => (JsonNode)s!["id"]!.DeepClone()).ToArray());
-            case "ink_ids" when slide != null: return new JsonArray(ShapesOf(slide).Where(s => (string?)s!["kind"] == "ink").Select(s => (JsonNode)s!["index"]!.DeepClone()).ToArray());
+            case "shape_ids" when slide != null: return new JsonArray(ShapesOf(slide).Select(s => s!["id"]!.DeepClone()).ToArray());
+            case "ink_ids" when slide != null: return new JsonArray(ShapesOf(slide).Where(s => (string?)s!["kind"] == "ink").Select(s => s!["index"]!.DeepClone()).ToArray());
             case "rename_shape" when shape != null: shape["name"] = (string?)r["name"] ?? ""; return Ok();
             case "set_shapes_hidden" when slide != null:
                 foreach (var i in Bytes(r["indices"]).Select(x => (int)N.Num(x)).Where(i => i >= 0 && i < ShapesOf(slide).Count)) ShapesOf(slide)[i]!["hidden"] = (bool?)r["hidden"] ?? true;
@@ -269,7 +269,7 @@ static unsafe class SlidesExports
     static sbyte* Info(XhwpSlides* s) => N.Json(new JsonObject
     {
         ["slides"] = S(s).Deck.Count, ["width"] = Slides.W, ["height"] = Slides.H, ["sections"] = S(s).Sections.Count,
-        ["section_names"] = new JsonArray(S(s).Sections.Select(x => (JsonNode)x!["name"]!.DeepClone()).ToArray()),
+        ["section_names"] = new JsonArray(S(s).Sections.Select(x => x!["name"]!.DeepClone()).ToArray()),
         ["masters"] = 1, ["layouts"] = new JsonArray(Slides.Layouts.Select(l => (JsonNode)l).ToArray()), ["has_password"] = S(s).Password != null,
     });
 

@@ -57,13 +57,13 @@ abstract class Peer(ulong client)
     }
 
     public JsonObject Other(JsonObject f) =>
-        Others.TryGetValue((ulong)(f["from"]?.GetValue<ulong>() ?? 0), out var o) ? o
-        : Others[(ulong)(f["from"]?.GetValue<ulong>() ?? 0)] = new JsonObject { ["client"] = f["from"]?.DeepClone() };
+        Others.TryGetValue(f["from"]?.GetValue<ulong>() ?? 0, out var o) ? o
+        : Others[f["from"]?.GetValue<ulong>() ?? 0] = new JsonObject { ["client"] = f["from"]?.DeepClone() };
 
     /// <summary>Applies one frame; false for a frame it does not know.</summary>
     public bool Receive(JsonObject f)
     {
-        if ((ulong)(f["from"]?.GetValue<ulong>() ?? 0) == Client) return false;
+        if ((f["from"]?.GetValue<ulong>() ?? 0) == Client) return false;
         switch ((string?)f["kind"])
         {
             case "user": Other(f)["user"] = f["user"]?.DeepClone(); return true;
